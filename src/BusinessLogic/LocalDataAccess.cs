@@ -711,6 +711,51 @@ namespace BusinessLogic
         }
 
         /// <summary>
+        /// The members GetMembersCount counts, with the same search and filters, ordered by name:
+        /// page int_page of int_limit rows, so page 0 is the first int_limit rows.
+        /// </summary>
+        public List<Dictionary<string, object>> GetMembers( string str_search = "", string str_ministry_code = "", string str_service_code = "", string str_full_area_name = "", int int_limit = 25, int int_page = 0 )
+        {
+
+            var lis_members = new List<Dictionary<string, object>>();
+
+            try {
+
+                var dic_command = new Dictionary<string, object>();
+                dic_command.Add( "query", $"SELECT Member.ID ID, LastName, FirstName, MiddleName, MemberID, RFIDNo, Birthday, Wedding, ServiceCode, Area.Name AreaName FROM Member " +
+                                    $"LEFT JOIN Area ON (Area.AreaID=Member.AreaID AND Area.MinistryID=Member.MinistryID) " +
+                                    $"LEFT JOIN Ministry ON Ministry.ID=Member.MinistryID " +
+                        $"WHERE ((FirstName || ' ' || NickName || ' ' || LastName) LIKE '%' || @PAR_Search || '%' " +
+                                $"OR FullName LIKE '%' || @PAR_Search || '%' " +
+                                $"OR RFIDNo=@PAR_Search " +
+                                $"OR MemberID=@PAR_Search ) " +
+                                    ( string.IsNullOrEmpty( str_ministry_code )?"":$"AND Code=@PAR_MinistryCode " ) +
+                                    ( string.IsNullOrEmpty( str_service_code )?"":$"AND ServiceCode=@PAR_ServiceCode " ) +
+                                    ( string.IsNullOrEmpty( str_full_area_name )?"":$"AND FullName LIKE '%' || @PAR_FullAreaName || '%' " ) +
+                        $"ORDER BY LastName, FirstName, MemberID LIMIT @PAR_Limit OFFSET @PAR_Offset"
+                );
+                dic_command.Add( "data", new Dictionary<string, object>() {
+                    { "Search", str_search.ToUpper().Replace( ' ','%' ) },
+                    { "MinistryCode", str_ministry_code },
+                    { "ServiceCode", str_service_code },
+                    { "FullAreaName", str_full_area_name },
+                    { "Limit", int_limit },
+                    { "Offset", int_page * int_limit }
+                } );
+
+                lis_members = ExecuteReader( dic_command );
+
+            }
+            catch ( Exception e )
+            {
+                Console.WriteLine( "GetMembers(): " + e.Message );
+            }
+
+            return lis_members;
+
+        }
+
+        /// <summary>
         /// Returns an empty dictionary when the activity does not exist. Every value is converted
         /// to string, and DBNull turns into "", so callers parse numbers and flags themselves.
         /// </summary>

@@ -97,7 +97,7 @@ namespace Mobile.Droid
                 {
                     // If this throws, lis_activities keeps its initial empty list. The loop then
                     // adds nothing and the Count check below also fires.
-                    this.lis_activities = OGDAccess.Classes.ExtraFunctions.SplitOGDActivities(OGDAccess.Classes.OGDAccess.ogddacc_access.GetActivities());
+                    this.lis_activities = ExtraFunctions.SplitOGDActivities(OGDAccess.ogddacc_access.GetActivities());
                 }
                 catch (Exception exc)
                 {
@@ -107,7 +107,7 @@ namespace Mobile.Droid
                         // 16.ToString("D6") yields "000016". The exception text is appended
                         // directly after the sentence.
                         builder.SetTitle("No current or future activities.")
-                            .SetMessage(Mobile.Droid.Classes.GlobalVariables.STR_EXCEPTION_PREFIX_ANDROID + 16.ToString("D6") + ": Please check your activity list from OGD (Database), or please check your internet connection." + exc.Message)
+                            .SetMessage(GlobalVariables.STR_EXCEPTION_PREFIX_ANDROID + 16.ToString("D6") + ": Please check your activity list from OGD (Database), or please check your internet connection." + exc.Message)
                             .SetCancelable(false)
                             .SetNeutralButton("Okay", (object e, DialogClickEventArgs s) =>
                             {
@@ -234,7 +234,7 @@ namespace Mobile.Droid
             else
             {
                 // 11.ToString("D6") pads the code to six digits, giving "000011" after the prefix.
-                Mobile.Droid.Classes.GlobalFunctions.MessageBox("Error", Mobile.Droid.Classes.GlobalVariables.STR_EXCEPTION_PREFIX_ANDROID + 11.ToString("D6") + ": Cannot save the activity. There must be some incorrect values from the activity details.", this);
+                Mobile.Droid.Classes.GlobalFunctions.MessageBox("Error", GlobalVariables.STR_EXCEPTION_PREFIX_ANDROID + 11.ToString("D6") + ": Cannot save the activity. There must be some incorrect values from the activity details.", this);
                 this.vfli_filpper.ShowPrevious();
             }
             LDBAccess.ldacc_database.CloseConnection();

@@ -1,0 +1,12 @@
+namespace Mobile.Droid.Classes
+{
+    /// <summary>
+    /// One member row of the capture screen's search result.
+    /// </summary>
+    public class Attendance
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string Memeber_Id { get; set; }
+    }
+}
