@@ -138,6 +138,7 @@ namespace Mobile.Droid
                         LDBAccess.ldacc_database.SaveConfig(GlobalVariables.STR_NEW_IS_REQUIRED, dic_latest_version["isrequired"].ToString());
                         LDBAccess.ldacc_database.SaveConfig(GlobalVariables.STR_NEW_RELEASE_DATE, dic_latest_version["releasedate"].ToString());
                         LDBAccess.ldacc_database.SaveConfig(GlobalVariables.STR_NEW_URL, dic_latest_version["url"].ToString());
+                        LDBAccess.ldacc_database.CloseConnection();
 
                         // Only the exact string "1" marks the update as required.
                         if (dic_latest_version["isrequired"].ToString() == "1")
