@@ -183,18 +183,10 @@ namespace Mobile.Droid
                 this.tvie_start_date.Text = Convert.ToDateTime(this.lis_activities[e.Position]["Start_Date"]).ToString("MM-dd-yyyy") + " - " + Convert.ToDateTime(this.lis_activities[e.Position]["End_Date"]).ToString("MM-dd-yyyy");
 
                 this.dic_activity_data.Add("Name", this.lis_activities[e.Position]["Name"].ToString());
-                // The area and type IDs are taken at the same position as the chosen activity. If
-                // those lists are shorter, this throws and the catch below shows the manual-entry
-                // message.
-                this.dic_activity_data.Add("AreaID", this.lis_area_id[e.Position]);
                 this.dic_activity_data.Add("MinistryID", LDBAccess.GetMinistryID(this.str_ministry));
                 this.dic_activity_data.Add("DateStart", Convert.ToDateTime(this.lis_activities[e.Position]["Start_Date"].ToString()).ToString("yyyy-MM-dd"));
                 this.dic_activity_data.Add("DateEnd", Convert.ToDateTime(this.lis_activities[e.Position]["End_Date"].ToString()).ToString("yyyy-MM-dd"));
                 this.dic_activity_data.Add("Venue", this.lis_activities[e.Position]["Venue"].ToString());
-                this.dic_activity_data.Add("Notes", this.etex_notes.Text);
-                // Notes are read at selection time, so text typed after picking an activity is not
-                // in the dictionary.
-                this.dic_activity_data.Add("ActivityTypeID", this.lis_act_type_id[e.Position]);
             }
             catch (Exception)
             {
@@ -218,7 +210,11 @@ namespace Mobile.Droid
             this.vfli_filpper.ShowNext();
 
             // Assigned by indexer rather than Add, so pressing the button again overwrites these
-            // keys instead of throwing on a duplicate key.
+            // keys instead of throwing on a duplicate key. The area, type and notes are read as they
+            // stand now, after the user has chosen them.
+            this.dic_activity_data["AreaID"] = this.lis_area_id[this.spi_area_select.SelectedItemPosition];
+            this.dic_activity_data["ActivityTypeID"] = this.lis_act_type_id[this.spi_activity_types.SelectedItemPosition];
+            this.dic_activity_data["Notes"] = this.etex_notes.Text;
             this.dic_activity_data["IsForRegisteredOnly"] = Convert.ToInt32(this.swi_isforregistered.Checked).ToString();
             this.dic_activity_data["IsForKnownDataOnly"] = Convert.ToInt32(this.swi_isforknowndataonly.Checked).ToString();
             this.dic_activity_data["HasMultipleAttendance"] = Convert.ToInt32(this.swi_isallowedmultipleattendance.Checked).ToString();
