@@ -8,11 +8,14 @@ namespace Device
 {
     public class LocalRoute : IWebRequestCreate
     {
-        readonly string str_base;
+        static string str_base;
 
-        LocalRoute(string str_base_url) { str_base = str_base_url.TrimEnd('/') + "/"; }
-
-        public static void Register(string str_base_url) => WebRequest.RegisterPrefix("https://", new LocalRoute(str_base_url));
+        /// <summary>Routes to the base URL; a later call moves the route to another base.</summary>
+        public static void Register(string str_base_url)
+        {
+            str_base = str_base_url.TrimEnd('/') + "/";
+            WebRequest.RegisterPrefix("https://", new LocalRoute());
+        }
 
         public WebRequest Create(Uri uri) => WebRequest.CreateHttp(str_base + uri.Host + uri.PathAndQuery);
     }

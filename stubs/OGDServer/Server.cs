@@ -103,7 +103,8 @@ namespace OGDServer
         readonly HttpListener hlis_listener = new HttpListener();
         readonly Dictionary<string, (string, User)> dic_sessions = new Dictionary<string, (string, User)>();
 
-        public Data Data { get; }
+        /// <summary>The data served; replacing it starts the sites afresh.</summary>
+        public Data Data { get; set; }
         public string BaseUrl { get; }
         public Site this[string str_host] => Data.Sites[str_host];
 
@@ -336,7 +337,7 @@ namespace OGDServer
                 int Days(string str_date) => (DateTime.ParseExact(str_date, "MM/dd/yyyy", CultureInfo.InvariantCulture) - DateTime.Today).Days;
                 act = new SiteActivity
                 {
-                    Id = (site.Activities.Select(a => int.Parse(a.Id)).DefaultIfEmpty(500).Max() + 1).ToString(),
+                    Id = (site.Activities.Select(a => a.Id).Concat(site.Attendance.Select(a => a.ActivityId)).Select(int.Parse).DefaultIfEmpty(500).Max() + 1).ToString(),
                     Name = packed[0], Type = packed[1], Start = Days(packed[2]), End = Days(packed[3]), Venue = packed[4], Area = str_area
                 };
                 site.Activities.Add(act);
