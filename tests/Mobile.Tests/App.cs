@@ -27,7 +27,17 @@ namespace Mobile.Tests
 
         public static OGDServer.Server Server => laz_server.Value;
 
-        public static LocalDataAccess Database => LDBAccess.ldacc_database;
+        /// <summary>Runs a query on the app's database (or another) as the app does, on its UI thread.</summary>
+        public static T Db<T>(Func<LocalDataAccess, T> query, LocalDataAccess ldacc = null) => Host.Run(() =>
+        {
+            ldacc = ldacc ?? LDBAccess.ldacc_database;
+            ldacc.OpenConnection();
+            try { return query(ldacc); }
+            finally { ldacc.CloseConnection(); }
+        });
+
+        /// <summary>The newest activity as GetActivity reads it.</summary>
+        public static Dictionary<string, object> NewestActivity() => Db(db => db.GetActivity(Convert.ToInt32(db.GetActivities()[0]["ID"])));
 
         /// <summary>
         /// Starts the app on a fresh data folder whose database the seed fills first, through

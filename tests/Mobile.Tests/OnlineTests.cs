@@ -11,13 +11,7 @@ namespace Mobile.Tests
     /// <summary>The online jobs, run through the app's screens against the membership-site replacement.</summary>
     public class OnlineTests
     {
-        static string Config(string str_key)
-        {
-            Host.Run(() => App.Database.OpenConnection());
-            string str_value = App.Database.GetConfig(str_key);
-            Host.Run(() => App.Database.CloseConnection());
-            return str_value;
-        }
+        static string Config(string str_key) => App.Db(db => db.GetConfig(str_key));
 
         /// <summary>Runs the action with the version service announcing another latest version.</summary>
         static void Latest(string str_version, string str_required)
@@ -120,15 +114,11 @@ namespace Mobile.Tests
             Host.Tap("but_update");
             App.Until(() => App.Text(Resource.Id.tvie_update_result) == "3 areas, 4 activity types, 32 members and 32 photos saved.");
 
-            Host.Run(() => App.Database.OpenConnection());
-            var dic_member = App.Database.GetMembers("Isabel", "CFC")[0];
+            var dic_member = App.Db(db => db.GetMembers("Isabel", "CFC")[0]);
             Assert.Equal(("Peña", "2000-04-16", "Chapter A"), (dic_member["LastName"], dic_member["Birthday"], dic_member["AreaName"]));
-            Assert.Equal(4, App.Database.GetActivityTypes("CFC").Count);
-            Assert.Equal(("32", "0"), (App.Database.GetConfig(GlobalVariables.STR_MEM_CFC_NO), App.Database.GetConfig(GlobalVariables.STR_IS_FIRST_LOGIN)));
-            Host.Run(() => App.Database.CloseConnection());
-            Host.Run(() => LDBAccess.ldacc_photos.OpenConnection());
-            Assert.NotNull(LDBAccess.ldacc_photos.GetPhoto("PM-2019-000116"));
-            Host.Run(() => LDBAccess.ldacc_photos.CloseConnection());
+            Assert.Equal(4, App.Db(db => db.GetActivityTypes("CFC").Count));
+            Assert.Equal(("32", "0"), (Config(GlobalVariables.STR_MEM_CFC_NO), Config(GlobalVariables.STR_IS_FIRST_LOGIN)));
+            Assert.NotNull(App.Db(db => db.GetPhoto("PM-2019-000116"), LDBAccess.ldacc_photos));
 
             Host.Back();
             App.Wait<MainMenuActivity>();
@@ -163,35 +153,33 @@ namespace Mobile.Tests
             Host.Tap("but_done");
             App.Wait<ActivitiesActivity>();
 
-            Host.Run(() => App.Database.OpenConnection());
-            var dic_saved = App.Database.GetActivity(Convert.ToInt32(App.Database.GetActivities()[0]["ID"]));
-            Host.Run(() => App.Database.CloseConnection());
+            var dic_saved = App.NewestActivity();
             Assert.Equal(("Family Retreat", "Camp Site ", DateTime.Today.AddDays(14), DateTime.Today.AddDays(16)), (dic_saved["Name"], dic_saved["Venue"], Convert.ToDateTime(dic_saved["DateStart"]), Convert.ToDateTime(dic_saved["DateEnd"])));
             Assert.Equal(("Chapter B", "Teaching", "Bring tents", "CFC"), (dic_saved["AreaName"], dic_saved["ActivityType"], dic_saved["Notes"], dic_saved["MinistryCode"]));
         }
 
-        static ActivitiesViewUpload OpenUpload()
+        /// <summary>Uploads a new activity with a known member and an unknown card checked in.</summary>
+        static void OpenUpload(string str_upload_unknown, string str_name)
         {
+            App.Start(db =>
+            {
+                db.SaveConfig(GlobalVariables.STR_SETTINGS_UPLOAD, str_upload_unknown);
+                db.SaveMember(new List<Dictionary<string, object>> { App.Member(1) });
+                int int_id = App.Activity(db, str_name, DateTime.Today.ToString("yyyy-MM-dd"));
+                db.SaveAttendance(int_id, "PM-2019-000101");
+                db.SaveAttendance(int_id, "CARD-UNKNOWN");
+            });
             App.OpenActivity();
             Host.Tap("but_upload");
             App.Login();
-            var upload = App.Wait<ActivitiesViewUpload>();
+            App.Wait<ActivitiesViewUpload>();
             App.Until(() => App.Rows(Resource.Id.spi_activity_select) == 5);
-            return upload;
         }
 
         [Fact]
         public void Upload_AsANewActivityLeavesOutUnknownIdsWhenTheSettingIsOff()
         {
-            App.Start(db =>
-            {
-                db.SaveConfig(GlobalVariables.STR_SETTINGS_UPLOAD, "False");
-                db.SaveMember(new List<Dictionary<string, object>> { App.Member(1) });
-                int int_id = App.Activity(db, "Youth Night", DateTime.Today.ToString("yyyy-MM-dd"));
-                db.SaveAttendance(int_id, "PM-2019-000101");
-                db.SaveAttendance(int_id, "CARD-UNKNOWN");
-            });
-            OpenUpload();
+            OpenUpload("False", "Youth Night");
             Host.Tap("but_submit");
             Assert.Contains("1 of 1 row(s) imported.", App.Dialog("Upload result"));
             OGDServer.SiteActivity act = App.Server["partners.example"].Activities.Single(a => a.Name == "Youth Night");
@@ -202,15 +190,7 @@ namespace Mobile.Tests
         [Fact]
         public void Upload_OffersToMergeIntoTheSameOnlineActivityAndReportsUnknownIds()
         {
-            App.Start(db =>
-            {
-                db.SaveConfig(GlobalVariables.STR_SETTINGS_UPLOAD, "True");
-                db.SaveMember(new List<Dictionary<string, object>> { App.Member(1) });
-                int int_id = App.Activity(db, "sector prayer meeting", DateTime.Today.ToString("yyyy-MM-dd"));
-                db.SaveAttendance(int_id, "PM-2019-000101");
-                db.SaveAttendance(int_id, "CARD-UNKNOWN");
-            });
-            OpenUpload();
+            OpenUpload("True", "sector prayer meeting");
             App.Dialog("A Similar activity found.");
             Host.Press("YES");
             App.Until(() => Host.Top.FindViewById<Spinner>(Resource.Id.spi_activity_select).SelectedItemPosition == 1);

@@ -21,9 +21,7 @@ namespace Mobile.Tests
             Assert.StartsWith("Looks like its your first time", App.Dialog("First time?"));
             Assert.True(File.Exists(Path.Combine(Host.FilesDir, "data.db")) && File.Exists(Path.Combine(Host.FilesDir, "photos.db")));
             Assert.Equal("2.0.0", GlobalVariables.str_current_full_version);
-            Host.Run(() => App.Database.OpenConnection());
-            Assert.Equal("true", App.Database.GetConfig(GlobalVariables.STR_SETTINGS_UPLOAD));
-            Host.Run(() => App.Database.CloseConnection());
+            Assert.Equal("true", App.Db(db => db.GetConfig(GlobalVariables.STR_SETTINGS_UPLOAD)));
 
             Host.Press("OK");
             App.Wait<MainActivity>();
@@ -104,9 +102,7 @@ namespace Mobile.Tests
             Host.Tap("but_save");
             App.Wait<ActivitiesActivity>();
 
-            Host.Run(() => App.Database.OpenConnection());
-            var dic_saved = App.Database.GetActivity(Convert.ToInt32(App.Database.GetActivities()[0]["ID"]));
-            Host.Run(() => App.Database.CloseConnection());
+            var dic_saved = App.NewestActivity();
             Assert.Equal(("Bible Study", new DateTime(2026, 5, 1), new DateTime(2026, 5, 2), "Room 5"), (dic_saved["Name"], Convert.ToDateTime(dic_saved["DateStart"]), Convert.ToDateTime(dic_saved["DateEnd"]), dic_saved["Venue"]));
             Assert.Equal(("Sector 1", "Teaching", "CFC", "1", "0"), (dic_saved["AreaName"], dic_saved["ActivityType"], dic_saved["MinistryCode"], dic_saved["IsForRegisteredOnly"], dic_saved["HasMultipleAttendance"]));
         }
@@ -129,9 +125,7 @@ namespace Mobile.Tests
             Host.Press("Yes, delete");
             App.Wait<ActivitiesActivity>();
             App.Until(() => App.Rows(Resource.Id.lvie_activities_list) == 0);
-            Host.Run(() => App.Database.OpenConnection());
-            Assert.Single(App.Database.GetActivities(1));
-            Host.Run(() => App.Database.CloseConnection());
+            Assert.Single(App.Db(db => db.GetActivities(1)));
         }
 
         static ActivitiesViewCaptureAttendanceSearch OpenCapture(int int_row = 0)
@@ -150,13 +144,7 @@ namespace Mobile.Tests
             Host.Press("Yes");
         }
 
-        static int AttendanceRows()
-        {
-            Host.Run(() => App.Database.OpenConnection());
-            int int_rows = App.Database.GetAttendance(GlobalVariables.int_activity_id).Count;
-            Host.Run(() => App.Database.CloseConnection());
-            return int_rows;
-        }
+        static int AttendanceRows() => App.Db(db => db.GetAttendance(GlobalVariables.int_activity_id).Count);
 
         [Fact]
         public void Capture_ConfirmsAMemberShowsTheHeadCountAndUndoes()
@@ -223,9 +211,7 @@ namespace Mobile.Tests
                 db.SaveMember(new List<Dictionary<string, object>> { App.Member(31, DateTime.Today.ToString("yyyy-MM-dd")) });
                 App.Activity(db, "Assembly");
             });
-            Host.Run(() => LDBAccess.ldacc_photos.OpenConnection());
-            LDBAccess.ldacc_photos.SavePhoto(new List<Dictionary<string, object>> { new Dictionary<string, object> { { "MemberID", "PM-2019-000131" }, { "MinistryCode", "CFC" }, { "Photo", Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==") } } });
-            Host.Run(() => LDBAccess.ldacc_photos.CloseConnection());
+            App.Db(db => db.SavePhoto(new List<Dictionary<string, object>> { new Dictionary<string, object> { { "MemberID", "PM-2019-000131" }, { "MinistryCode", "CFC" }, { "Photo", Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==") } } }), LDBAccess.ldacc_photos);
             OpenCapture();
             Assert.Equal(25, App.Rows(Resource.Id.isv_search_result));
             Host.Scroll("isv_search_result");
@@ -261,10 +247,8 @@ namespace Mobile.Tests
             App.Dialog("Invalid URL");
             Host.Press("OK");
 
-            Host.Run(() => App.Database.OpenConnection());
-            Assert.Equal(("False", "true", "True"), (App.Database.GetConfig(GlobalVariables.STR_SETTINGS_SOUND), App.Database.GetConfig(GlobalVariables.STR_SETTINGS_VIBRATE), App.Database.GetConfig(GlobalVariables.STR_SETTINGS_UPLOAD)));
-            App.Database.SaveConfig(GlobalVariables.STR_NEW_URL, "https://store.example/app");
-            Host.Run(() => App.Database.CloseConnection());
+            Assert.Equal(("False", "true", "True"), App.Db(db => (db.GetConfig(GlobalVariables.STR_SETTINGS_SOUND), db.GetConfig(GlobalVariables.STR_SETTINGS_VIBRATE), db.GetConfig(GlobalVariables.STR_SETTINGS_UPLOAD))));
+            App.Db(db => db.SaveConfig(GlobalVariables.STR_NEW_URL, "https://store.example/app"));
             Host.Menu("home");
             App.Wait<MainMenuActivity>();
             Host.Tap("fabut_settings");
