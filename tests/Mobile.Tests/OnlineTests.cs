@@ -177,13 +177,15 @@ namespace Mobile.Tests
         }
 
         [Fact]
-        public void Upload_AsANewActivityLeavesOutUnknownIdsWhenTheSettingIsOff()
+        public void Upload_AsANewActivityInTheChosenAreaLeavesOutUnknownIdsWhenTheSettingIsOff()
         {
             OpenUpload("False", "Youth Night");
+            Host.Pick("spi_area_select", 2);
+            App.Until(() => App.Text(Resource.Id.tvie_fullname) == "Metro > North District > Sector 1 > Chapter A");
             Host.Tap("but_submit");
             Assert.Contains("1 of 1 row(s) imported.", App.Dialog("Upload result"));
             OGDServer.SiteActivity act = App.Server["partners.example"].Activities.Single(a => a.Name == "Youth Night");
-            Assert.Equal((0, "Hall", "3"), (act.Start, act.Venue, act.Area));
+            Assert.Equal((0, "Hall", "4"), (act.Start, act.Venue, act.Area));
             Assert.Equal("PM-2019-000101", App.Server["partners.example"].Attendance.Single(a => a.ActivityId == act.Id).MemberId);
         }
 

@@ -234,10 +234,17 @@ namespace Mobile.Droid
         }
 
         /// <summary>
-        /// Appends the online activities after the "New..." entry, labelled as "Name - Venue",
-        /// keeping lis_activity_id and lis_activity_name index-aligned.
+        /// Appends the user's online areas after "Default area", and the online activities after
+        /// the "New..." entry, labelled as "Name - Venue", keeping each spinner's lists
+        /// index-aligned.
         /// </summary>
         void LoadAreasAndActivities(){
+            foreach(Dictionary<string,object> dic_row in OGDAccess.ogddacc_access.GetAreas()){
+                lis_area_id.Add(Convert.ToInt32(dic_row["AreaID"]));
+                lis_area_name.Add(dic_row["Name"].ToString());
+                lis_area_full_name.Add(dic_row["FullName"].ToString());
+            }
+
             lis_activities = ExtraFunctions.ParseOGDActivities(OGDAccess.ogddacc_access.GetActivities());
 
             foreach(Dictionary<string,object> dic_row in lis_activities){
