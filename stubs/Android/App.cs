@@ -21,7 +21,7 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ServiceAttribute : Attribute { }
 
-    public enum Result { Canceled = 0, Ok = -1 }
+    public enum Result { Canceled = 0 }
 
     public class Activity : Context
     {
@@ -36,8 +36,7 @@ namespace Android.App
         internal Intent result_data;
         internal readonly List<Action> pending_results = new List<Action>();
 
-        public Intent Intent { get; set; }
-        public bool IsFinishing { get; private set; }
+        public Intent Intent { get; internal set; }
         public bool HasWindowFocus => Host.Top == this && !Host.Dialogs.Exists(d => d.owner == this);
         public MenuInflater MenuInflater => new MenuInflater(this);
 
@@ -47,7 +46,6 @@ namespace Android.App
         protected virtual void OnResume() { }
         protected virtual void OnPause() { }
         protected virtual void OnStop() { }
-        protected virtual void OnDestroy() { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
         public virtual void OnBackPressed() => Finish();
         public virtual bool OnCreateOptionsMenu(IMenu menu) => true;
@@ -60,7 +58,7 @@ namespace Android.App
         internal void PerformResume() { state = State.Resumed; OnResume(); }
         internal void PerformPause() { state = State.Paused; OnPause(); }
         internal void PerformStop() { state = State.Stopped; OnStop(); }
-        internal void PerformDestroy() { state = State.Destroyed; OnDestroy(); }
+        internal void PerformDestroy() => state = State.Destroyed;
         internal void PerformActivityResult(int code, Result result, Intent data) => OnActivityResult(code, result, data);
 
         public void SetContentView(int layoutResID) => content = LayoutInflater.Inflate(this, Host.ResourceXml("Layout", layoutResID));
@@ -74,18 +72,13 @@ namespace Android.App
         public override void StartActivity(Intent intent) => Host.StartActivity(this, intent, -1);
         public void StartActivityForResult(Intent intent, int requestCode) => Host.StartActivity(this, intent, requestCode);
 
-        public void SetResult(Result resultCode) => SetResult(resultCode, null);
         public void SetResult(Result resultCode, Intent data)
         {
             result_code = resultCode;
             result_data = data;
         }
 
-        public void Finish()
-        {
-            IsFinishing = true;
-            Host.Post(() => Host.Finish(this));
-        }
+        public void Finish() => Host.Post(() => Host.Finish(this));
     }
 
     public abstract class Service : Context
@@ -96,10 +89,10 @@ namespace Android.App
         public virtual void OnDestroy() { }
     }
 
-    public enum StartCommandResult { StickyCompatibility = 0, Sticky = 1, NotSticky = 2, RedeliverIntent = 3 }
+    public enum StartCommandResult { Sticky = 1 }
 
     [Flags]
-    public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
+    public enum StartCommandFlags { }
 
     /// <summary>A window over an activity; the host keeps the ones showing.</summary>
     public class Dialog
@@ -111,20 +104,12 @@ namespace Android.App
 
         protected Dialog(Context context) { owner = context as Activity; }
 
-        public bool IsShowing { get; private set; }
-
         public void Show() => Host.RunOrPost(() =>
         {
-            if (IsShowing || (owner != null && !Host.Stack.Contains(owner))) return;
-            IsShowing = true;
-            Host.Dialogs.Add(this);
+            if (!Host.Dialogs.Contains(this) && (owner == null || Host.Stack.Contains(owner))) Host.Dialogs.Add(this);
         });
 
-        public void Dismiss() => Host.RunOrPost(() =>
-        {
-            IsShowing = false;
-            Host.Dialogs.Remove(this);
-        });
+        public void Dismiss() => Host.RunOrPost(() => Host.Dialogs.Remove(this));
     }
 
     public class ProgressDialog : Dialog
@@ -163,7 +148,7 @@ namespace Android.App
     }
 
     [Flags]
-    public enum PendingIntentFlags { UpdateCurrent = 0x8000000, CancelCurrent = 0x10000000, NoCreate = 0x20000000, OneShot = 0x40000000 }
+    public enum PendingIntentFlags { CancelCurrent = 0x10000000 }
 }
 
 namespace Android.OS
@@ -202,7 +187,7 @@ namespace Java.IO
     public class File
     {
         readonly string str_path;
-        public File(string path) { str_path = path; }
+        internal File(string path) { str_path = path; }
         public string AbsolutePath => System.IO.Path.GetFullPath(str_path);
     }
 }

@@ -37,9 +37,9 @@ namespace Android.Content
         public Intent(string action, Android.Net.Uri uri) { Action = action; Data = uri; }
 
         internal Type Component { get; }
-        public string Action { get; }
-        public Android.Net.Uri Data { get; }
-        public ActivityFlags Flags { get; private set; }
+        internal string Action { get; }
+        internal Android.Net.Uri Data { get; }
+        internal ActivityFlags Flags { get; private set; }
 
         public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
         public Intent PutExtra(string name, string value) { dic_extras[name] = value; return this; }
@@ -52,12 +52,11 @@ namespace Android.Content
     }
 
     [Flags]
-    public enum ActivityFlags { ForwardResult = 0x2000000, ClearTop = 0x4000000, NewTask = 0x10000000 }
+    public enum ActivityFlags { ForwardResult = 0x2000000 }
 
     public class DialogClickEventArgs : EventArgs
     {
-        public DialogClickEventArgs(int which) { Which = which; }
-        public int Which { get; }
+        internal DialogClickEventArgs(int which) { }
     }
 
     public class ActivityNotFoundException : Exception
@@ -68,10 +67,10 @@ namespace Android.Content
 
 namespace Android.Content.PM
 {
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1 }
+    public enum ScreenOrientation { Landscape = 0, Portrait = 1 }
 
     [Flags]
-    public enum PackageInfoFlags { Activities = 1 }
+    public enum PackageInfoFlags { }
 
     public class PackageManager
     {
@@ -79,14 +78,13 @@ namespace Android.Content.PM
         {
             XElement manifest = Host.Manifest;
             XNamespace android = "http://schemas.android.com/apk/res/android";
-            return new PackageInfo { PackageName = (string)manifest.Attribute("package"), VersionName = (string)manifest.Attribute(android + "versionName") };
+            return new PackageInfo { VersionName = (string)manifest.Attribute(android + "versionName") };
         }
     }
 
     public class PackageInfo
     {
-        public string PackageName { get; set; }
-        public string VersionName { get; set; }
+        public string VersionName { get; internal set; }
     }
 }
 
@@ -100,7 +98,7 @@ namespace Android.Net
         public static Uri Parse(string uriString) => new Uri(uriString ?? "");
 
         /// <summary>Null for text with no scheme, such as an empty string.</summary>
-        public string Scheme => System.Uri.TryCreate(str_uri, UriKind.Absolute, out System.Uri uri) ? uri.Scheme : null;
+        internal string Scheme => System.Uri.TryCreate(str_uri, UriKind.Absolute, out System.Uri uri) ? uri.Scheme : null;
 
         public override string ToString() => str_uri;
     }

@@ -309,7 +309,7 @@ namespace Android.App
         public static void Pick(string str_id, int int_position) => Act(str_id, v =>
         {
             if (v is Spinner s) s.SetSelection(int_position);
-            else if (v is AdapterView a && int_position >= 0 && int_position < a.Count) a.PerformItemClick(null, int_position, int_position);
+            else if (v is AdapterView a && int_position >= 0 && int_position < a.Count) a.PerformItemClick(int_position);
             else throw new ArgumentException("No row " + int_position);
         });
 

@@ -11,19 +11,19 @@ using Android.OS;
 
 namespace Android.Views
 {
-    public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
+    public enum ViewStates { Visible = 0, Gone = 8 }
 
     public class View
     {
         public View(Context context) { Context = context; }
 
-        public Context Context { get; }
-        public int Id { get; set; }
+        internal Context Context { get; }
+        internal int Id { get; set; }
         public ViewStates Visibility { get; set; } = ViewStates.Visible;
         public bool Enabled { get; set; } = true;
         public float Alpha { get; set; } = 1;
         public IBinder WindowToken => null;
-        public ViewGroup Parent { get; internal set; }
+        internal ViewGroup Parent { get; set; }
         /// <summary>The id's name in the layout file, for the screen print.</summary>
         internal string IdName { get; set; }
 
@@ -36,13 +36,13 @@ namespace Android.Views
             public bool HasFocus { get; }
         }
 
-        public virtual bool PerformClick()
+        internal virtual bool PerformClick()
         {
             Click?.Invoke(this, EventArgs.Empty);
             return Click != null;
         }
 
-        public bool RequestFocus()
+        internal bool RequestFocus()
         {
             if (Context is Activity act && act.focused != this)
             {
@@ -65,7 +65,7 @@ namespace Android.Views
 
         public ViewGroup(Context context) : base(context) { }
 
-        public void AddView(View child)
+        internal void AddView(View child)
         {
             child.Parent = this;
             children.Add(child);

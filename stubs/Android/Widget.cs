@@ -74,7 +74,7 @@ namespace Android.Widget
 
         public void Toggle() => Checked = !Checked;
 
-        public override bool PerformClick()
+        internal override bool PerformClick()
         {
             Toggle();
             return base.PerformClick();
@@ -117,13 +117,13 @@ namespace Android.Widget
 
         public ViewFlipper(Context context) : base(context) { }
 
-        public int DisplayedChild
+        int DisplayedChild
         {
             get => int_displayed;
             set => int_displayed = children.Count == 0 ? 0 : (value % children.Count + children.Count) % children.Count;
         }
 
-        public View CurrentView => children.ElementAtOrDefault(int_displayed);
+        internal View CurrentView => children.ElementAtOrDefault(int_displayed);
         public void ShowNext() => DisplayedChild = int_displayed + 1;
         public void ShowPrevious() => DisplayedChild = int_displayed - 1;
 
@@ -140,16 +140,13 @@ namespace Android.Widget
 
         public class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(AdapterView parent, View view, int position, long id) { Parent = parent; View = view; Position = position; Id = id; }
-            public AdapterView Parent { get; }
-            public View View { get; }
+            internal ItemClickEventArgs(int position) { Position = position; }
             public int Position { get; }
-            public long Id { get; }
         }
 
         public class ItemSelectedEventArgs : ItemClickEventArgs
         {
-            public ItemSelectedEventArgs(AdapterView parent, View view, int position, long id) : base(parent, view, position, id) { }
+            internal ItemSelectedEventArgs(int position) : base(position) { }
         }
 
         public event EventHandler<ItemClickEventArgs> ItemClick;
@@ -171,11 +168,7 @@ namespace Android.Widget
 
         internal virtual void OnAdapterSet() { }
 
-        public bool PerformItemClick(View view, int position, long id)
-        {
-            ItemClick?.Invoke(this, new ItemClickEventArgs(this, view, position, id));
-            return ItemClick != null;
-        }
+        internal void PerformItemClick(int position) => ItemClick?.Invoke(this, new ItemClickEventArgs(position));
 
         /// <summary>A row as the adapter renders it.</summary>
         internal string RowText(int position) => Text(ada_adapter.GetView(position, null, this));
@@ -193,11 +186,10 @@ namespace Android.Widget
 
         public class ScrollEventArgs : EventArgs
         {
-            public ScrollEventArgs(AbsListView view, int firstVisibleItem, int visibleItemCount, int totalItemCount)
+            internal ScrollEventArgs(int firstVisibleItem, int visibleItemCount, int totalItemCount)
             {
-                View = view; FirstVisibleItem = firstVisibleItem; VisibleItemCount = visibleItemCount; TotalItemCount = totalItemCount;
+                FirstVisibleItem = firstVisibleItem; VisibleItemCount = visibleItemCount; TotalItemCount = totalItemCount;
             }
-            public AbsListView View { get; }
             public int FirstVisibleItem { get; }
             public int VisibleItemCount { get; }
             public int TotalItemCount { get; }
@@ -209,7 +201,7 @@ namespace Android.Widget
         internal void ScrollToEnd()
         {
             int int_visible = Math.Min(Count, INT_VISIBLE_ROWS);
-            Scroll?.Invoke(this, new ScrollEventArgs(this, Count - int_visible, int_visible, Count));
+            Scroll?.Invoke(this, new ScrollEventArgs(Count - int_visible, int_visible, Count));
         }
     }
 
@@ -248,7 +240,7 @@ namespace Android.Widget
         {
             if (SelectedItemPosition < 0 || SelectedItemPosition == int_notified) return;
             int_notified = SelectedItemPosition;
-            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, null, int_notified, int_notified));
+            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(int_notified));
         });
 
         internal override string Describe() => SelectedItemPosition < 0 ? "(nothing selected)"
@@ -294,7 +286,7 @@ namespace Android.Widget
         public ArrayAdapter(Context context, int textViewResourceId, IList<T> objects) : base(context, textViewResourceId, (IList)objects) { }
     }
 
-    public enum ToastLength { Short = 0, Long = 1 }
+    public enum ToastLength { Short = 0 }
 
     public class Toast
     {
@@ -319,8 +311,8 @@ namespace Android.Graphics
 {
     public struct Color
     {
-        public Color(int argb) { Argb = argb; }
-        public int Argb { get; }
+        readonly int int_argb;
+        Color(int argb) { int_argb = argb; }
         public static Color White => new Color(unchecked((int)0xFFFFFFFF));
         public static Color Gray => new Color(unchecked((int)0xFF888888));
         public static Color Blue => new Color(unchecked((int)0xFF0000FF));
