@@ -61,9 +61,9 @@ namespace Android.App
                     SynchronizationContext.SetSynchronizationContext(new UiContext());
                     foreach (Action act in queue.GetConsumingEnumerable())
                     {
-                        try { act(); }
-                        catch (Exception e) { Crashes.Enqueue(e); Console.Error.WriteLine("App crashed: " + e); }
-                        finally { dt_last_work = DateTime.UtcNow; Interlocked.Decrement(ref int_pending); }
+                        AppCode(act);
+                        dt_last_work = DateTime.UtcNow;
+                        Interlocked.Decrement(ref int_pending);
                     }
                 }) { IsBackground = true, Name = "main" };
                 thr_ui.Start();
@@ -275,45 +275,70 @@ namespace Android.App
         #endregion
 
         #region User actions
-        static View Find(string str_id)
+        /// <summary>A user action the device cannot carry out, such as a tap on a view that is not shown.</summary>
+        public class CommandException : ArgumentException
         {
-            View view = Top?.FindViewByName(str_id) ?? throw new ArgumentException("No view " + str_id + " on this screen");
+            public CommandException(string message) : base(message) { }
+        }
+
+        /// <summary>Runs the app's code for a user action; what it throws crashes the app, as on a device.</summary>
+        static void AppCode(Action act)
+        {
+            try { act(); }
+            catch (Exception e) { Crashes.Enqueue(e); Console.Error.WriteLine("App crashed: " + e); }
+        }
+
+        static T Find<T>(string str_id) where T : View
+        {
+            if (TopDialog != null) throw new CommandException("A dialog is open");
+            View view = Top?.FindViewByName(str_id) ?? throw new CommandException("No view " + str_id + " on this screen");
             for (View v = view; v != null; v = v.Parent)
             {
                 if (v.Visibility != ViewStates.Visible || (v.Parent is ViewFlipper f && f.CurrentView != v))
-                    throw new ArgumentException(str_id + " is not shown");
+                    throw new CommandException(str_id + " is not shown");
             }
-            return view;
+            return view as T ?? throw new CommandException(str_id + " is not a " + typeof(T).Name);
         }
 
-        static void Act(string str_id, Action<View> act) => Run(() =>
+        public static void Tap(string str_id) => Run(() =>
         {
-            if (TopDialog != null) throw new ArgumentException("A dialog is open");
-            act(Find(str_id));
+            View view = Find<View>(str_id);
+            if (!view.Enabled) throw new CommandException(str_id + " is disabled");
+            AppCode(() => view.PerformClick());
         });
 
-        public static void Tap(string str_id) => Act(str_id, v =>
+        public static void TypeText(string str_id, string str_text) => Run(() =>
         {
-            if (!v.Enabled) throw new ArgumentException(str_id + " is disabled");
-            v.PerformClick();
+            TextView view = Find<TextView>(str_id);
+            AppCode(() =>
+            {
+                view.RequestFocus();
+                view.Text = str_text;
+            });
         });
 
-        public static void TypeText(string str_id, string str_text) => Act(str_id, v =>
+        public static void Toggle(string str_id) => Run(() =>
         {
-            v.RequestFocus();
-            ((TextView)v).Text = str_text;
+            CompoundButton view = Find<CompoundButton>(str_id);
+            AppCode(view.Toggle);
         });
 
-        public static void Toggle(string str_id) => Act(str_id, v => ((CompoundButton)v).Toggle());
-
-        public static void Pick(string str_id, int int_position) => Act(str_id, v =>
+        public static void Pick(string str_id, int int_position) => Run(() =>
         {
-            if (v is Spinner s) s.SetSelection(int_position);
-            else if (v is AdapterView a && int_position >= 0 && int_position < a.Count) a.PerformItemClick(int_position);
-            else throw new ArgumentException("No row " + int_position);
+            AdapterView view = Find<AdapterView>(str_id);
+            if (int_position < 0 || int_position >= view.Count) throw new CommandException("No row " + int_position);
+            AppCode(() =>
+            {
+                if (view is Spinner spinner) spinner.SetSelection(int_position);
+                else view.PerformItemClick(int_position);
+            });
         });
 
-        public static void Scroll(string str_id) => Act(str_id, v => ((AbsListView)v).ScrollToEnd());
+        public static void Scroll(string str_id) => Run(() =>
+        {
+            AbsListView view = Find<AbsListView>(str_id);
+            AppCode(view.ScrollToEnd);
+        });
 
         public static void Menu(string str_id) => Run(() =>
         {
@@ -321,11 +346,11 @@ namespace Android.App
             IMenuItem item = str_id == "home"
                 ? (act is Android.Support.V7.App.AppCompatActivity c && c.SupportActionBar?.boo_home_as_up == true ? new MenuItem(Android.Resource.Id.Home, "home", "Up") : null)
                 : act?.menu?.items.FirstOrDefault(i => i.str_name == str_id);
-            if (item == null) throw new ArgumentException("No menu item " + str_id);
-            act.OnOptionsItemSelected(item);
+            if (item == null) throw new CommandException("No menu item " + str_id);
+            AppCode(() => act.OnOptionsItemSelected(item));
         });
 
-        public static void Back() => Run(() =>
+        public static void Back() => Run(() => AppCode(() =>
         {
             Dialog dialog = TopDialog;
             if (dialog != null)
@@ -333,14 +358,14 @@ namespace Android.App
                 if (dialog.boo_cancelable) dialog.Dismiss();
             }
             else Top?.OnBackPressed();
-        });
+        }));
 
         public static void Press(string str_label) => Run(() =>
         {
-            Dialog dialog = TopDialog ?? throw new ArgumentException("No dialog is open");
+            Dialog dialog = TopDialog ?? throw new CommandException("No dialog is open");
             var button = dialog.buttons.FirstOrDefault(b => string.Equals(b.Item1, str_label, StringComparison.OrdinalIgnoreCase));
-            if (button.Item1 == null) throw new ArgumentException("No button " + str_label);
-            button.Item2?.Invoke(dialog, new DialogClickEventArgs(button.Item3));
+            if (button.Item1 == null) throw new CommandException("No button " + str_label);
+            AppCode(() => button.Item2?.Invoke(dialog, new DialogClickEventArgs(button.Item3)));
             dialog.Dismiss();
         });
         #endregion

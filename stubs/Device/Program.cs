@@ -58,7 +58,7 @@ namespace Device
                 {
                     Execute(str_line);
                 }
-                catch (Exception e) when (e is ArgumentException || e is InvalidCastException || e is FormatException || e is IndexOutOfRangeException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
                 {
                     screen.WriteLine("! " + e.Message + "\n" + STR_HELP);
                 }

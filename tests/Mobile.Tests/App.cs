@@ -64,6 +64,7 @@ namespace Mobile.Tests
         {
             Assert.True(Host.WaitFor(() => Host.Top is T), "expected " + typeof(T).Name + ", showing " + Host.Run(() => Host.Top)?.GetType().Name);
             Until(() => !Host.Dialogs.Any(d => d is ProgressDialog));
+            Assert.Empty(Host.Crashes);
             return (T)Host.Run(() => Host.Top);
         }
 
