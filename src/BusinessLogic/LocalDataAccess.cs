@@ -45,8 +45,7 @@ namespace BusinessLogic
 
         /// <summary>
         /// Opening also runs CreateTables, so every open repeats the schema, index and
-        /// ministry-seed checks. Returns false if either step throws. A false result from
-        /// CreateTables itself is not passed on.
+        /// ministry-seed checks. Returns false if either step throws or CreateTables fails.
         /// </summary>
         public bool OpenConnection()
         {
@@ -55,9 +54,8 @@ namespace BusinessLogic
             {
 
                 scon_connection.Open();
-                CreateTables();
 
-                return true;
+                return CreateTables();
 
             }
             catch ( Exception s )
@@ -214,7 +212,7 @@ namespace BusinessLogic
 
                 }
 
-                SqliteDataReader sdr_data = scom_command.ExecuteReader();
+                using SqliteDataReader sdr_data = scom_command.ExecuteReader();
 
                 while ( sdr_data != null && sdr_data.Read() )
                 {
@@ -332,11 +330,8 @@ namespace BusinessLogic
 
                 }
 
-                // The boolean from ExecuteNonQuery is ignored. This method returns true whenever
-                // the statements were built, even if the batch was rolled back.
-                ExecuteNonQuery( lis_upsert );
-
-                return true;
+                // False when the batch was rolled back.
+                return ExecuteNonQuery( lis_upsert );
 
             }
             catch ( Exception e )
@@ -356,9 +351,7 @@ namespace BusinessLogic
             try
             {
 
-                ExecuteNonQuery( $"DELETE FROM `{str_table_name}`" );
-
-                return true;
+                return ExecuteNonQuery( $"DELETE FROM `{str_table_name}`" );
 
             }
             catch ( Exception s )
@@ -378,8 +371,8 @@ namespace BusinessLogic
 
             try {
 
-                ExecuteNonQuery( $"DELETE FROM Member " + ( string.IsNullOrEmpty( str_ministry_code )?"":"WHERE (SELECT Code FROM Ministry WHERE ID=Member.MinistryID)=@PAR_MinistryCode" ), new Dictionary<string, object>() { { "MinistryCode", str_ministry_code } } );
-                ExecuteNonQuery( $"DELETE FROM Photo " + ( string.IsNullOrEmpty( str_ministry_code ) ? "" : "WHERE (SELECT Code FROM Ministry WHERE ID=Photo.MinistryID)=@PAR_MinistryCode" ), new Dictionary<string, object>() { { "MinistryCode", str_ministry_code } } );
+                if ( !ExecuteNonQuery( $"DELETE FROM Member " + ( string.IsNullOrEmpty( str_ministry_code )?"":"WHERE (SELECT Code FROM Ministry WHERE ID=Member.MinistryID)=@PAR_MinistryCode" ), new Dictionary<string, object>() { { "MinistryCode", str_ministry_code } } ) ) return false;
+                if ( !ExecuteNonQuery( $"DELETE FROM Photo " + ( string.IsNullOrEmpty( str_ministry_code ) ? "" : "WHERE (SELECT Code FROM Ministry WHERE ID=Photo.MinistryID)=@PAR_MinistryCode" ), new Dictionary<string, object>() { { "MinistryCode", str_ministry_code } } ) ) return false;
                 // VACUUM cannot run inside a transaction, hence the auto-commit flag. It gives
                 // back the file space freed by the deleted photo blobs.
                 ExecuteNonQuery( $"VACUUM", new Dictionary<string, object>(), true );
@@ -515,8 +508,8 @@ namespace BusinessLogic
                     lis_queries.Add( new Dictionary<string, object>() { { "query", $"CREATE INDEX Index_Ministry ON Ministry (ID,Code)" } } );
                     lis_queries.Add( new Dictionary<string, object>() { { "query", $"CREATE INDEX Index_Photo ON Photo (MemberID)" } } );
 
-                    // save last update date
-                    SaveConfig( "last_index_update", str_newest_index_update_date );
+                    // save last update date, in the same batch, so it stands only if the rebuild does
+                    lis_queries.Add( new Dictionary<string, object>() { { "query", "INSERT OR REPLACE INTO Config (ID,Value) VALUES (@PAR_ID,@PAR_Value)" }, { "data", new Dictionary<string, object>() { { "ID", "last_index_update" }, { "Value", str_newest_index_update_date } } } } );
 
                 }
 
@@ -1000,13 +993,10 @@ namespace BusinessLogic
 
                 var lis_query = new List<Dictionary<string, object>>();
 
-                // The value of ExecuteNonQuery does not reach this point, so this method reports
-                // true even when the write failed, for example before the Config table exists.
+                // False when the write failed, for example before the Config table exists.
                 lis_query.Add( new Dictionary<string, object>() { { "string", new Dictionary<string, object>() { { "ID", str_id }, { "Value", str_value } } }, { "non_string", new Dictionary<string, object>() } } );
 
-                this.Upsert( "Config", lis_query );
-
-                return true;
+                return this.Upsert( "Config", lis_query );
 
             }
             catch ( Exception e ) {
@@ -1088,9 +1078,7 @@ namespace BusinessLogic
 
                 }
 
-                Upsert( "Member", lis_data );
-
-                return true;
+                return Upsert( "Member", lis_data );
 
             }
             catch ( Exception e )
@@ -1117,9 +1105,7 @@ namespace BusinessLogic
 
                 }
 
-                Upsert( "Area", lis_data );
-
-                return true;
+                return Upsert( "Area", lis_data );
 
             }
             catch ( Exception e )
@@ -1157,9 +1143,7 @@ namespace BusinessLogic
 
                 }
 
-                Upsert( "ActivityType", lis_data );
-
-                return true;
+                return Upsert( "ActivityType", lis_data );
 
             }
             catch ( Exception e )
@@ -1202,11 +1186,10 @@ namespace BusinessLogic
 
                 lis_data.Add( new Dictionary<string, object>() { { "string", dic_text }, { "non_string", dic_nontext } } );
 
-                Upsert( "Activity", lis_data );
+                if ( !Upsert( "Activity", lis_data ) ) return -1;
 
                 // LAST_INSERT_ROWID is tracked per connection and is also set by INSERT OR
-                // REPLACE, so this returns the new or replaced activity ID. If the upsert failed,
-                // it returns an earlier insert's ID.
+                // REPLACE, so this returns the new or replaced activity ID.
                 return Convert.ToInt32( ExecuteScalar( "SELECT LAST_INSERT_ROWID()" ) );
 
             }
@@ -1247,7 +1230,7 @@ namespace BusinessLogic
 
                     lis_attendance.Add( new Dictionary<string, object>() { { "string", new Dictionary<string, object>() { { "ActivityID", int_activity_id.ToString() }, { str_search_type, str_id } } }, { "non_string", new Dictionary<string, object>() } } );
 
-                    Upsert( "ActivityAttendance", lis_attendance );
+                    if ( !Upsert( "ActivityAttendance", lis_attendance ) ) return -1;
 
                     return Convert.ToInt32( ExecuteScalar( "SELECT LAST_INSERT_ROWID()" ) );
 
@@ -1283,7 +1266,7 @@ namespace BusinessLogic
 
                 }
 
-                this.Upsert( "ActivityRegistrant", lis_data );
+                if ( !this.Upsert( "ActivityRegistrant", lis_data ) ) return false;
 
             }
             catch ( Exception e )
@@ -1313,7 +1296,7 @@ namespace BusinessLogic
 
                 }
 
-                this.Upsert( "Photo", lis_data );
+                if ( !this.Upsert( "Photo", lis_data ) ) return false;
 
             }
             catch ( Exception e )
@@ -1335,7 +1318,7 @@ namespace BusinessLogic
 
             try {
 
-                ExecuteNonQuery( $"UPDATE Activity SET IsDeleted=1 WHERE ID={int_activity_id}", new Dictionary<string, object>() );
+                if ( !ExecuteNonQuery( $"UPDATE Activity SET IsDeleted=1 WHERE ID={int_activity_id}", new Dictionary<string, object>() ) ) return false;
 
             }
             catch ( Exception e )
@@ -1353,7 +1336,7 @@ namespace BusinessLogic
 
             try {
 
-                ExecuteNonQuery( $"DELETE FROM ActivityRegistrant WHERE ActivityID={int_activity_id} AND MemberID=@PAR_MemberID", new Dictionary<string, object>() { { "MemberID", str_member_id } } );
+                if ( !ExecuteNonQuery( $"DELETE FROM ActivityRegistrant WHERE ActivityID={int_activity_id} AND MemberID=@PAR_MemberID", new Dictionary<string, object>() { { "MemberID", str_member_id } } ) ) return false;
 
             }
             catch ( Exception e )
@@ -1374,9 +1357,7 @@ namespace BusinessLogic
 
             try {
 
-                ExecuteNonQuery( $"DELETE FROM ActivityAttendance WHERE ActivityAttendanceID={int_attendance_id}", new Dictionary<string, object>() );
-
-                return true;
+                return ExecuteNonQuery( $"DELETE FROM ActivityAttendance WHERE ActivityAttendanceID={int_attendance_id}", new Dictionary<string, object>() );
 
             }
             catch ( Exception e ) {

@@ -239,7 +239,8 @@ namespace BusinessLogic
 
                 HtmlNodeCollection nodecol_area = doc_html.DocumentNode.SelectNodes("//a");
 
-                for (int int_nodecol_index = 0; int_nodecol_index < nodecol_area.Count; int_nodecol_index++)
+                // SelectNodes gives null, not an empty collection, when the grid has no links.
+                for (int int_nodecol_index = 0; nodecol_area != null && int_nodecol_index < nodecol_area.Count; int_nodecol_index++)
                 {
                     string str_new_area_id = nodecol_area[int_nodecol_index].GetAttributeValue("href", string.Empty);
                     // The sub-area id is everything after the first '=' in the link:
@@ -259,6 +260,10 @@ namespace BusinessLogic
             {
                 Console.WriteLine("GetAreasBySubArea(): " + ex.Message);
                 throw new ArgumentException("Please check your internet connection.", "3");
+            }
+            catch (ArgumentException ex)
+            {
+                throw ex;
             }
             catch (System.Exception ex)
             {
@@ -474,9 +479,9 @@ namespace BusinessLogic
                 str_res = streamr.ReadToEnd();
                 streamr.Close();
 
-                // The text is split on the device's newline and then on plain commas. A quoted
-                // field that contains a comma shifts every later column.
-                string[] arr_data = str_res.Split(new[] { Environment.NewLine },
+                // The text is split on CRLF or the device's newline and then on plain commas. A
+                // quoted field that contains a comma shifts every later column.
+                string[] arr_data = str_res.Split(new[] { "\r\n", Environment.NewLine },
                                StringSplitOptions.None);
                 foreach (string str_row in arr_data)
                 {
@@ -493,16 +498,16 @@ namespace BusinessLogic
                             // Dates arrive as M/d/yyyy and are stored as yyyy-MM-dd: "3/7/1990"
                             // becomes "1990-03-07". When parsing fails, the output is the default
                             // date "0001-01-01", not an empty string.
-                            DateTime.TryParseExact(arr_row[4], "M/d/yyyy", null, System.Globalization.DateTimeStyles.None, out dt_birthday);
-                            str_birthday = dt_birthday.ToString("yyyy-MM-dd");
+                            DateTime.TryParseExact(arr_row[4], "M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt_birthday);
+                            str_birthday = dt_birthday.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                         }
 
                         string str_wedding = "";
                         if (!arr_row[5].Equals(""))
                         {
                             DateTime dt_wedding = new DateTime();
-                            DateTime.TryParseExact(arr_row[5], "M/d/yyyy", null, System.Globalization.DateTimeStyles.None, out dt_wedding);
-                            str_wedding = dt_wedding.ToString("yyyy-MM-dd");
+                            DateTime.TryParseExact(arr_row[5], "M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt_wedding);
+                            str_wedding = dt_wedding.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                         }
 
                         Dictionary<string, dynamic> dic_data = new Dictionary<string, dynamic>() {
@@ -668,7 +673,13 @@ namespace BusinessLogic
                 {
                     foreach (ZipArchiveEntry zipEntry in zip.Entries)
                     {
-                        Stream zipStream = zipEntry.Open();
+                        // A folder entry has an empty name and no photo.
+                        if (zipEntry.Name == "")
+                        {
+                            continue;
+                        }
+
+                        using Stream zipStream = zipEntry.Open();
                         byte[] bytes;
 
                         using (MemoryStream memStream = new MemoryStream())
@@ -823,8 +834,8 @@ namespace BusinessLogic
                 // stay unambiguous. Dates are MM/dd/yyyy: 7 March 2024 becomes "03/07/2024".
                 str_import_activity_data = PrepareString(dic_activity_data["Name"].ToString()) + "*"
                         + PrepareString(dic_activity_data["ActivityType"].ToString()) + "*"
-                        + Convert.ToDateTime(dic_activity_data["DateStart"]).ToString("MM/dd/yyyy") + "*"
-                        + Convert.ToDateTime(dic_activity_data["DateEnd"]).ToString("MM/dd/yyyy") + "*"
+                        + Convert.ToDateTime(dic_activity_data["DateStart"]).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture) + "*"
+                        + Convert.ToDateTime(dic_activity_data["DateEnd"]).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture) + "*"
                         + PrepareString(dic_activity_data["Venue"].ToString());
 
                 string str_import_attendance_data;

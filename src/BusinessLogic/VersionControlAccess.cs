@@ -51,8 +51,8 @@ namespace BusinessLogic
 
                 using (var htHTTPResponse = ht_request.GetResponse() as HttpWebResponse)
                 {
-                    // GetResponse throws WebException on error status codes, so in practice this
-                    // branch mostly handles other non-200 success codes.
+                    // GetResponse throws WebException on error status codes, which the catch below
+                    // also reports as code "4", so this branch handles other non-200 success codes.
                     if (htHTTPResponse.StatusCode == HttpStatusCode.OK)
                     {
                         using (var stream_reader = new StreamReader(htHTTPResponse.GetResponseStream()))
@@ -70,8 +70,9 @@ namespace BusinessLogic
             catch (WebException ex)
             {
                 System.Console.WriteLine("GetLatestVersion(): " + ex.Message);
-                // Any WebException, including a server error status, is reported to callers as
-                // code "3".
+                // An error status from the server is code "4"; any other WebException is code "3".
+                if (ex.Status == WebExceptionStatus.ProtocolError)
+                    throw new ArgumentException("Server error.", "4");
                 throw new ArgumentException("Please check your internet connection.", "3");//not able to communicate to server due to network problems
             }
             catch (ArgumentException ex)

@@ -11,13 +11,17 @@ namespace Classes
 {
     /// <summary>
     /// Started service that posts a notification every minute from a background thread for as long
-    /// as the process lives.
+    /// as the service lives.
     /// </summary>
     [Service]
     public class ActivityNotifications : Android.App.Service
     {
         #region Variables
         const int int_notification_id = 9000;
+        /// <summary>
+        /// Set while the loop runs, so a repeated start adds no second loop; OnDestroy clears it.
+        /// </summary>
+        volatile bool boo_running;
         #endregion
         public override void OnCreate()
         {
@@ -28,10 +32,14 @@ namespace Classes
         {
             // The thread only runs until the first await; after that the loop continues on
             // thread-pool threads.
-            new System.Threading.Thread(new System.Threading.ThreadStart(() =>
+            if (!boo_running)
             {
-                CheckForActivity();
-            })).Start();
+                boo_running = true;
+                new System.Threading.Thread(new System.Threading.ThreadStart(() =>
+                {
+                    CheckForActivity();
+                })).Start();
+            }
 
             // The base result is passed back as is, so the restart-after-kill behaviour is the
             // platform default.
@@ -44,10 +52,14 @@ namespace Classes
         /// </summary>
         private async void CheckForActivity()
         {
-            // The loop has no exit, and stopping the service does not end it.
+            // Stopping the service ends the loop after its current wait.
             while (true)
             {
                 await System.Threading.Tasks.Task.Delay(60000);
+                if (!boo_running)
+                {
+                    return;
+                }
 
                 Intent resultIntent = new Intent(this, typeof(SplashScreen));
 
@@ -81,6 +93,7 @@ namespace Classes
 
         public override void OnDestroy()
         {
+            boo_running = false;
             base.OnDestroy();
         }
     }

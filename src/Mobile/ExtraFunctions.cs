@@ -137,8 +137,8 @@ namespace Mobile
         }
 
         /// <summary>
-        /// Downloads a zip and returns one row per entry, using the entry's file name without its
-        /// extension as MemberID.
+        /// Downloads a zip and returns one row per file entry, using the entry's file name without
+        /// its extension as MemberID.
         /// </summary>
         public static List<Dictionary<string, Object>> GetProxyPhotos(string str_min_code, string str_link)
         {
@@ -154,10 +154,9 @@ namespace Mobile
             request.Method = "GET";
             request.CookieContainer = cookies;
 
-            // Two GetResponse calls: the first response is never read or disposed, and the second
-            // is the one used.
+            // One GetResponse call; a request cannot be sent twice.
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            result = (HttpWebResponse)request.GetResponse();
+            result = response;
             //Response is a zip, so it needs to be extracted first
             using (var stream = result.GetResponseStream())
             {
@@ -183,6 +182,12 @@ namespace Mobile
 
             foreach (ZipArchiveEntry entry in archive1.Entries)
             {
+                // A folder entry has an empty name and no photo.
+                if (entry.Name == "")
+                {
+                    continue;
+                }
+
                 using (Stream stream1 = entry.Open())
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
@@ -190,8 +195,7 @@ namespace Mobile
                     byte[] array1 = memoryStream.ToArray();
 
                     Dictionary<string, object> dic_temp = new Dictionary<string, object>();
-                    // Directory entries and duplicate names are not filtered, so they give empty
-                    // or repeated MemberIDs.
+                    // Duplicate names are not filtered, so they give repeated MemberIDs.
                     dic_temp.Add("MemberID", Path.GetFileNameWithoutExtension(entry.Name));
                     dic_temp.Add("MinistryCode", str_min_code);
                     dic_temp.Add("Photo", array1);

@@ -145,13 +145,15 @@ namespace Android.App
             Post(() => StartActivity(null, new Intent(null, activity), -1));
         }
 
-        /// <summary>Ends every activity and clears what the device shows, for a fresh start.</summary>
+        /// <summary>Ends every activity and service and clears what the device shows, for a fresh start.</summary>
         public static void Reset()
         {
             Run(() =>
             {
                 while (Top != null) Finish(Top);
                 Dialogs.Clear();
+                foreach (Service svc in dic_services.Values) svc.OnDestroy();
+                dic_services.Clear();
             });
             Toasts.Clear(); OpenedUrls.Clear(); Posted.Clear(); Notifications.Clear(); Crashes.Clear();
         }

@@ -220,10 +220,13 @@ namespace Android.Widget
 
         public event EventHandler<ItemSelectedEventArgs> ItemSelected;
 
-        /// <summary>A position outside the list leaves the selection as it is.</summary>
+        /// <summary>
+        /// -1 clears the selected position, as on a device, where the spinner still shows its
+        /// earlier row; any other position outside the list leaves the selection as it is.
+        /// </summary>
         public void SetSelection(int position)
         {
-            if (position < 0 || position >= Count) return;
+            if (position < -1 || position >= Count) return;
             SelectedItemPosition = position;
             NotifyLater();
         }

@@ -282,12 +282,13 @@ namespace OGDServer
 
         static string Date(string str_iso) => string.IsNullOrEmpty(str_iso) ? "" : DateTime.ParseExact(str_iso, "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("M/d/yyyy", CultureInfo.InvariantCulture);
 
+        /// <summary>The member export as CSV, with CRLF line ends as a Windows web server sends them.</summary>
         static string ExportMembers(Site site, string str_area)
         {
             var lis_areas = site.Tree(str_area).Select(a => a.Id).ToList();
-            var sb = new StringBuilder("LAST,FIRST,MIDDLE,NICK,BIRTHDAY,WEDDING,MEMBERID,RFID,GENDER,SERVICE,AREA\n");
+            var sb = new StringBuilder("LAST,FIRST,MIDDLE,NICK,BIRTHDAY,WEDDING,MEMBERID,RFID,GENDER,SERVICE,AREA\r\n");
             foreach (Member m in site.Members.Where(m => lis_areas.Contains(m.Area)))
-                sb.Append(string.Join(",", m.Last, m.First, m.Middle, m.Nick, Date(m.Birthday), Date(m.Wedding), m.Id, m.Rfid, m.Gender, m.Service, m.Area) + "\n");
+                sb.Append(string.Join(",", m.Last, m.First, m.Middle, m.Nick, Date(m.Birthday), Date(m.Wedding), m.Id, m.Rfid, m.Gender, m.Service, m.Area) + "\r\n");
             return sb.ToString();
         }
 

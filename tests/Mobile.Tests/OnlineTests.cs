@@ -190,7 +190,20 @@ namespace Mobile.Tests
         }
 
         [Fact]
+        public void Upload_ReportsOnlineActivitiesThatCannotBeRead()
+        {
+            App.Start(db => App.Activity(db, "Youth Night", DateTime.Today.ToString("yyyy-MM-dd")));
+            App.Server["partners.example"].Activities.Add(new OGDServer.SiteActivity { Id = "A-7", Name = "Vigil", Type = "Retreat", Venue = "Chapel", Area = "3" });
+            App.OpenActivity();
+            Host.Tap("but_upload");
+            App.Login();
+            App.Wait<ActivitiesViewUpload>();
+            Assert.EndsWith("An error occured upon fetching areas and activities.", App.Dialog("Error"));
+        }
+
+        [Fact]
         public void Upload_OffersToMergeIntoTheSameOnlineActivityAndReportsUnknownIds()
+
         {
             OpenUpload("True", "sector prayer meeting");
             App.Dialog("A Similar activity found.");

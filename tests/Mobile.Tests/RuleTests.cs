@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BusinessLogic;
+using Mono.Data.Sqlite;
 using Xunit;
 
 namespace Mobile.Tests
@@ -10,11 +11,20 @@ namespace Mobile.Tests
     /// <summary>The rules the jobs rest on: local data, activity parsing and the online calls.</summary>
     public class RuleTests
     {
-        static LocalDataAccess NewDatabase()
+        static LocalDataAccess NewDatabase(string str_file = null)
         {
-            var ldacc = new LocalDataAccess(Path.Combine(Directory.CreateTempSubdirectory("db").FullName, "data.db"));
+            var ldacc = new LocalDataAccess(str_file ?? Path.Combine(Directory.CreateTempSubdirectory("db").FullName, "data.db"));
             ldacc.OpenConnection();
             return ldacc;
+        }
+
+        /// <summary>Runs the call as on a device set to the culture.</summary>
+        static T InCulture<T>(string str_culture, Func<T> func)
+        {
+            var cul_device = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(str_culture);
+            try { return func(); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = cul_device; }
         }
 
         [Fact]
@@ -82,6 +92,20 @@ namespace Mobile.Tests
             Assert.False(ldacc.SaveMember(new List<Dictionary<string, object>> { App.Member(2, "85") }));
         }
 
+        [Fact]
+        public void SaveActivity_ReportsAWriteTheDatabaseRefuses()
+        {
+            string str_file = Path.Combine(Directory.CreateTempSubdirectory("db").FullName, "data.db");
+            LocalDataAccess ldacc = NewDatabase(str_file);
+            using (var scon = new SqliteConnection("Data Source=" + str_file))
+            {
+                scon.Open();
+                new SqliteCommand("CREATE TRIGGER Refuse BEFORE INSERT ON Activity BEGIN SELECT RAISE(ABORT, 'refused'); END", scon).ExecuteNonQuery();
+            }
+            Assert.Equal(-1, App.Activity(ldacc, "Refused"));
+            Assert.Empty(ldacc.GetActivities());
+        }
+
         static Dictionary<string, object> Online(string str_text, int int_id = 1) =>
             new Dictionary<string, object> { { "OGDActivityID", int_id.ToString() }, { "Text", str_text }, { "MinistryCode", "CFC" } };
 
@@ -135,7 +159,8 @@ namespace Mobile.Tests
         [Fact]
         public void OGDDataAccess_GetMembersConvertsTheExportsDatesAndLatin1Names()
         {
-            var lis_members = LoggedIn().GetMembers();
+            OGDDataAccess ogd = LoggedIn();
+            var lis_members = InCulture("ar-SA", ogd.GetMembers);
             Assert.Equal(32, lis_members.Count);
             var dic_abad = lis_members.Single(m => m["MemberID"] == "PM-2019-000101");
             Assert.Equal(("Abad", "José", "1960-01-01", "2000-01-01", "3"), ((string)dic_abad["LastName"], (string)dic_abad["FirstName"], (string)dic_abad["Birthday"], (string)dic_abad["Wedding"], (string)dic_abad["AreaFullName"]));
@@ -155,7 +180,8 @@ namespace Mobile.Tests
             var lis_rows = new List<Dictionary<string, object>> { Row("PM-2019-000102", "", "Bautista"), Row("", "0004512303", "Castillo"), Row("", "UNKNOWN", "") };
 
             string str_log = "";
-            Assert.True(ogd.SaveAttendance(dic_activity, lis_rows, ref str_log, 0, 0, true));
+            Assert.True(InCulture("de-DE", () => ogd.SaveAttendance(dic_activity, lis_rows, ref str_log, 0, 0, true)));
+
             Assert.EndsWith("2 of 2 row(s) imported.", str_log);
             OGDServer.SiteActivity act = App.Server["partners.example"].Activities.Single(a => a.Name == "Night|  Vigil ");
             Assert.Equal(("Prayer Meeting", 1, 2, "Chapel", "3"), (act.Type, act.Start, act.End, act.Venue, act.Area));

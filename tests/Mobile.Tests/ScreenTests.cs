@@ -214,7 +214,7 @@ namespace Mobile.Tests
             App.Db(db => db.SavePhoto(new List<Dictionary<string, object>> { new Dictionary<string, object> { { "MemberID", "PM-2019-000131" }, { "MinistryCode", "CFC" }, { "Photo", Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==") } } }), LDBAccess.ldacc_photos);
             OpenCapture();
             Assert.Equal(25, App.Rows(Resource.Id.isv_search_result));
-            Host.Scroll("isv_search_result");
+            Host.Run(() => { Host.Scroll("isv_search_result"); Host.Scroll("isv_search_result"); });
             App.Until(() => App.Rows(Resource.Id.isv_search_result) == 31);
 
             Confirm(30);
@@ -225,7 +225,7 @@ namespace Mobile.Tests
             Assert.Equal("", App.Text(Resource.Id.tvie_isbirthday));
             Assert.Contains("ivie_id ImageView image=@drawable/icon_person_black", Host.Screen());
 
-            Host.TypeText("etex_search_members", "member2");
+            Host.Run(() => { Host.TypeText("etex_search_members", "member"); Host.TypeText("etex_search_members", "member2"); });
             App.Until(() => App.Rows(Resource.Id.isv_search_result) == 10);
         }
 
@@ -262,10 +262,15 @@ namespace Mobile.Tests
         public void NotificationService_PostsANotificationThatOpensTheLauncher()
         {
             App.Start();
-            App.Until(() => Host.Notifications.ContainsKey(GlobalVariables.INT_ANDROID_NOTIFICATION_ID));
+            Host.Launch(typeof(SplashScreen).Assembly, Host.FilesDir);
+            App.Wait<MainMenuActivity>();
+            Assert.True(Host.WaitFor(() => Host.Notifications.ContainsKey(GlobalVariables.INT_ANDROID_NOTIFICATION_ID), 120000));
             Notification notification = Host.Notifications[GlobalVariables.INT_ANDROID_NOTIFICATION_ID];
             Assert.Equal(typeof(SplashScreen), notification.pin_content.intent.Component);
             Assert.Equal("Button Clicked", notification.str_title);
+            // The second start, and the services of earlier tests' starts, add no loop of their own.
+            Assert.False(Host.WaitFor(() => Host.Posted.Count > 1, 2000));
         }
+
     }
 }

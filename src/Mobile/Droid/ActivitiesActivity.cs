@@ -79,8 +79,8 @@ namespace Mobile.Droid
 
             foreach (var item in lis_activity_dictionaries)
             {
-                // Rows with a missing or bad field are skipped, so the list can be shorter than
-                // the query result.
+                // Rows with a missing or bad field are logged and skipped, so the list can be
+                // shorter than the query result.
                 try
                 {
                     Activities activity = new Activities()
@@ -94,16 +94,18 @@ namespace Mobile.Droid
                     lis_activity_container.Add(activity);
                 }
                 catch (Exception ex)
-                { }
+                {
+                    Console.WriteLine("LoadActivityList(): " + ex.Message);
+                }
             }
             LDBAccess.ldacc_database.CloseConnection();
 
             var activityAdapter = new ActivitiesAdapter(this, lis_activity_container);
             lvie_activity_list.Adapter = activityAdapter;
 
-            // The empty message is based on raw rows, so if every row fails to convert the list is
-            // blank and the message stays hidden.
-            if (lis_activity_dictionaries.Count == 0)
+            // The empty message is based on the rows listed, so it also shows when every row fails
+            // to convert.
+            if (lis_activity_container.Count == 0)
             {
                 tvie_status.Visibility = ViewStates.Visible;
             }

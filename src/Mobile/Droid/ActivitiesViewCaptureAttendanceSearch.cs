@@ -61,8 +61,9 @@ namespace Mobile.Droid
 				}
 			};
 
-            // Only one search runs at a time; keystrokes that arrive while one is pending are
-            // dropped, so the list can lag behind the final text until the next change.
+            // Only one search runs at a time. It takes the text as it stands after the wait, so
+            // keystrokes typed during the wait are searched; ones typed while the query runs wait
+            // for the next change.
             etex_search_members.TextChanged += async delegate(object sender, TextChangedEventArgs e)
 			{
 				if(boo_search_inprogress){
@@ -76,7 +77,7 @@ namespace Mobile.Droid
                 await Task.Delay(700);
                 new Thread(new ThreadStart(delegate
 				{
-                    LoadMemberList(e.Text.ToString());
+                    LoadMemberList(etex_search_members.Text);
 					// Cleared on the worker thread only after the list is rebuilt, so a new search
 					// cannot start while the previous one is still filling lis_source.
 					boo_search_inprogress = false;
@@ -144,14 +145,17 @@ namespace Mobile.Droid
             int int_current_row = e.FirstVisibleItem + e.VisibleItemCount;
             if (int_current_row == e.TotalItemCount 
                 && e.VisibleItemCount != e.TotalItemCount 
-                && int_current_row == int_item_ctr)
+                && int_current_row == int_item_ctr
+                && !boo_page_inprogress)
             {
                 // The page is advanced before the delayed fetch; LoadMemberList resets it to 0 for
-                // each new search.
+                // each new search. Scroll events during the wait fetch no further page.
+                boo_page_inprogress = true;
                 int_result_page += 1;
 
                 await Task.Delay(500);
                 NextPageMemberList(etex_search_members.Text.ToString(), 25);
+                boo_page_inprogress = false;
             }
         }
 
@@ -170,6 +174,10 @@ namespace Mobile.Droid
                     { 
                         Toast.MakeText(this, "Attendanee removed successfully.", ToastLength.Short).Show();
                         rlay_current.Visibility = Android.Views.ViewStates.Gone;
+                        int_current_attendance_id = 0;
+                        but_attendance_undo.Enabled = false;
+                        but_attendance_undo.Alpha = 0.3f;
+                        tvie_total_pax.Text = "Pax: " + LDBAccess.ldacc_database.GetAttendeesCount(GlobalVariables.int_activity_id, null, true).ToString("N0");
                     } else {
 						Toast.MakeText(this, "Unable to delete, please try again.", ToastLength.Short).Show();
                     }
@@ -408,6 +416,7 @@ namespace Mobile.Droid
 
         static int int_result_page = 0;
         bool boo_search_inprogress = false;
+        bool boo_page_inprogress = false;
         ProgressDialog pdia_dialog;
 
 		private string str_isforknowndata = "";

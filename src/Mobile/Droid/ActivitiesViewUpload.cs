@@ -93,14 +93,14 @@ namespace Mobile.Droid
             lis_area_full_name.Add("Default area will be automatically select your area.");
             
             // The dialog is dismissed at the end of LoadAreasAndActivities, or in the error
-            // handler if an ArgumentException occurs.
+            // handler if fetching or reading them fails.
             pdia_dialog = ProgressDialog.Show(this, "Fetching areas and activities", "Please wait...", true);
 			new Thread(new ThreadStart(delegate
 			{
 				try {
                     LoadAreasAndActivities();
-				}catch(ArgumentException){
-					// handle invalid arguments.
+				}catch(Exception){
+					// handle online errors and replies that cannot be read.
 					RunOnUiThread(() =>
 					{
 						GlobalFunctions.MessageBox("Error", GlobalVariables.STR_EXCEPTION_PREFIX_ANDROID + ":An error occured upon fetching areas and activities.", this);

@@ -69,8 +69,8 @@ namespace Mobile.Droid
             LDBAccess.ldacc_database.OpenConnection();
             etex_username.Text = LDBAccess.ldacc_database.GetConfig(GlobalVariables.STR_LAST_USERNAME);
             // IndexOf returns -1 when the saved database code is no longer in the list or was
-            // never saved.
-            spi_url_select.SetSelection (lis_code.IndexOf (LDBAccess.ldacc_database.GetConfig (GlobalVariables.STR_LAST_DATABASE)));
+            // never saved; the first ministry, which the spinner shows then, is selected instead.
+            spi_url_select.SetSelection (Math.Max (0, lis_code.IndexOf (LDBAccess.ldacc_database.GetConfig (GlobalVariables.STR_LAST_DATABASE))));
             LDBAccess.ldacc_database.CloseConnection();
             // When both flags are set the download screen wins, because its check runs last in the
             // login handler.
