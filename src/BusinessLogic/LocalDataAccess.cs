@@ -1313,7 +1313,7 @@ namespace BusinessLogic
         /// Soft delete: the activity stays in the table with IsDeleted=1, and its attendance rows
         /// are untouched.
         /// </summary>
-        public bool RemoveAcitivity( int int_activity_id )
+        public bool RemoveActivity( int int_activity_id )
         {
 
             try {

@@ -81,7 +81,7 @@ namespace Mobile.Droid
                 .SetPositiveButton("Yes, delete", (s, args) =>
                 {
                     LDBAccess.ldacc_database.OpenConnection();
-                    LDBAccess.ldacc_database.RemoveAcitivity(GlobalVariables.int_activity_id);
+                    LDBAccess.ldacc_database.RemoveActivity(GlobalVariables.int_activity_id);
                     LDBAccess.ldacc_database.CloseConnection();
                     Finish();
                 })

@@ -204,7 +204,7 @@ namespace Mobile.Droid
 					// lookup returns no row. Undo stays disabled until a new save returns an id.
 					int int_id = 0;
 					tvie_fullname.Text = "Unknown ID";
-                    tvie_member_id.Text = lis_source[e.Position].Memeber_Id;
+                    tvie_member_id.Text = lis_source[e.Position].Member_Id;
 					tvie_isbirthday.Text = "";
 					tvie_weddingday.Text = "";
 					tvie_area_service.Text = "";
@@ -216,12 +216,12 @@ namespace Mobile.Droid
 					LDBAccess.ldacc_database.OpenConnection();
                     // The lookup is by member id, limited to 25 rows and starting at offset 0;
                     // every returned row overwrites the panel, so the last one wins.
-                    List<Dictionary<string, object>> res = LDBAccess.ldacc_database.GetMembers(lis_source[e.Position].Memeber_Id, "", "", "", 25, 0);
+                    List<Dictionary<string, object>> res = LDBAccess.ldacc_database.GetMembers(lis_source[e.Position].Member_Id, "", "", "", 25, 0);
 					foreach (Dictionary<string, object> row in res)
 					{
 						int_id = Convert.ToInt32(row["ID"].ToString());
 						LDBAccess.ldacc_photos.OpenConnection();
-						byte[] by = LDBAccess.ldacc_photos.GetPhoto(lis_source[e.Position].Memeber_Id);
+						byte[] by = LDBAccess.ldacc_photos.GetPhoto(lis_source[e.Position].Member_Id);
 						// A missing or undecodable photo falls back to the generic person icon.
 						try
 						{
@@ -257,25 +257,25 @@ namespace Mobile.Droid
                     // A first attendance is saved unless registration is required and the member
                     // is not registered. A repeat is saved only when multiple attendance is
                     // enabled.
-                    if(LDBAccess.ldacc_database.HasAttended(GlobalVariables.int_activity_id, lis_source[e.Position].Memeber_Id) == false){
+                    if(LDBAccess.ldacc_database.HasAttended(GlobalVariables.int_activity_id, lis_source[e.Position].Member_Id) == false){
                         if(str_isforregistered == "1"){
-                            if (LDBAccess.ldacc_database.IsRegistered(GlobalVariables.int_activity_id, lis_source[e.Position].Memeber_Id))
+                            if (LDBAccess.ldacc_database.IsRegistered(GlobalVariables.int_activity_id, lis_source[e.Position].Member_Id))
                             {
-                                int_current_attendance_id = LDBAccess.ldacc_database.SaveAttendance(GlobalVariables.int_activity_id, lis_source[e.Position].Memeber_Id);
-                                Toast.MakeText(this, lis_source[e.Position].Memeber_Id + " successfully added.", ToastLength.Short).Show();
+                                int_current_attendance_id = LDBAccess.ldacc_database.SaveAttendance(GlobalVariables.int_activity_id, lis_source[e.Position].Member_Id);
+                                Toast.MakeText(this, lis_source[e.Position].Member_Id + " successfully added.", ToastLength.Short).Show();
                             } else {
-                                GlobalFunctions.MessageBox("Not registered", lis_source[e.Position].Memeber_Id + " is not registered on this event.", this);
+                                GlobalFunctions.MessageBox("Not registered", lis_source[e.Position].Member_Id + " is not registered on this event.", this);
                             }
                         } else {
-                            int_current_attendance_id = LDBAccess.ldacc_database.SaveAttendance(GlobalVariables.int_activity_id, lis_source[e.Position].Memeber_Id);
-                            Toast.MakeText(this, lis_source[e.Position].Memeber_Id + " successfully added.", ToastLength.Short).Show();
+                            int_current_attendance_id = LDBAccess.ldacc_database.SaveAttendance(GlobalVariables.int_activity_id, lis_source[e.Position].Member_Id);
+                            Toast.MakeText(this, lis_source[e.Position].Member_Id + " successfully added.", ToastLength.Short).Show();
                         }
                     } else {
                         if(str_hasmultipleenabled == "1"){
-                            int_current_attendance_id = LDBAccess.ldacc_database.SaveAttendance(GlobalVariables.int_activity_id, lis_source[e.Position].Memeber_Id);
-                            Toast.MakeText(this, lis_source[e.Position].Memeber_Id + " successfully added.", ToastLength.Short).Show();
+                            int_current_attendance_id = LDBAccess.ldacc_database.SaveAttendance(GlobalVariables.int_activity_id, lis_source[e.Position].Member_Id);
+                            Toast.MakeText(this, lis_source[e.Position].Member_Id + " successfully added.", ToastLength.Short).Show();
                         } else {
-							Toast.MakeText(this, lis_source[e.Position].Memeber_Id + " is already in the attendance list.", ToastLength.Short).Show();
+							Toast.MakeText(this, lis_source[e.Position].Member_Id + " is already in the attendance list.", ToastLength.Short).Show();
 						}
                     }
 					// The count is read after the save so it includes this entry; "N0" adds
@@ -320,7 +320,7 @@ namespace Mobile.Droid
                 {
                     Id = Convert.ToInt32(dic_row["ID"]),
 					Name = dic_row["LastName"] + ", " + dic_row["FirstName"] + " (" + dic_row["AreaName"] + ")",
-					Memeber_Id = dic_row["MemberID"].ToString(),
+					Member_Id = dic_row["MemberID"].ToString(),
                 };
 				
                 lis_source.Add(att);
@@ -359,7 +359,7 @@ namespace Mobile.Droid
                 {
                     Id = Convert.ToInt32(dic_row["ID"]),
 					Name = dic_row["LastName"] + ", " + dic_row["FirstName"] + " (" + dic_row["AreaName"] + ")",
-					Memeber_Id = dic_row["MemberID"].ToString(),
+					Member_Id = dic_row["MemberID"].ToString(),
                 };
                 lis_source.Add(att);
             }

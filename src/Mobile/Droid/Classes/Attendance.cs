@@ -7,6 +7,6 @@ namespace Mobile.Droid.Classes
     {
         public int Id { get; set; }
         public string Name { get; set; }
-        public string Memeber_Id { get; set; }
+        public string Member_Id { get; set; }
     }
 }
