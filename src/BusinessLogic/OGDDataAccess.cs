@@ -182,8 +182,8 @@ namespace BusinessLogic
                 str_res = streamr.ReadToEnd();
                 streamr.Close();
 
-                dynamic t = JsonConvert.DeserializeObject(str_res);
-                foreach (dynamic row in t.results)
+                dynamic dyn_json = JsonConvert.DeserializeObject(str_res);
+                foreach (dynamic row in dyn_json.results)
                 {
                     Dictionary<string, dynamic> item = new Dictionary<string, dynamic>();
                     // The area text is a path separated by '>'. Only the last segment, trimmed,
@@ -226,16 +226,16 @@ namespace BusinessLogic
                 HtmlDocument doc_html = web_html.Load(str_database_url + "default.aspx");
 
                 // The areaid parameter is always 0 here, whatever int_area_id is passed in.
-                HttpWebRequest httpreq_res_test = (HttpWebRequest)WebRequest.Create(str_database_url + "_ajax.aspx?fn=GetAreasOverviewGrid&areaid=0");
+                HttpWebRequest httpreq_area_grid = (HttpWebRequest)WebRequest.Create(str_database_url + "_ajax.aspx?fn=GetAreasOverviewGrid&areaid=0");
 
-                httpreq_res_test.Method = "GET";
-                httpreq_res_test.CookieContainer = ccon_session;
-                HttpWebResponse httpres_res_test = (HttpWebResponse)httpreq_res_test.GetResponse();
-                StreamReader reader2 = new StreamReader(httpres_res_test.GetResponseStream());
-                string str_res_test = reader2.ReadToEnd();
-                reader2.Close();
+                httpreq_area_grid.Method = "GET";
+                httpreq_area_grid.CookieContainer = ccon_session;
+                HttpWebResponse httpres_area_grid = (HttpWebResponse)httpreq_area_grid.GetResponse();
+                StreamReader streamr = new StreamReader(httpres_area_grid.GetResponseStream());
+                string str_area_grid = streamr.ReadToEnd();
+                streamr.Close();
 
-                doc_html.LoadHtml(str_res_test);
+                doc_html.LoadHtml(str_area_grid);
 
                 HtmlNodeCollection nodecol_area = doc_html.DocumentNode.SelectNodes("//a");
 
@@ -309,7 +309,7 @@ namespace BusinessLogic
                     int_area_id = Convert.ToInt32(str_html_head);
                 }
 
-                for (int int_char = (int) 'a'; int_char <= 'z'; int_char++)
+                for (int int_char = 'a'; int_char <= 'z'; int_char++)
                 {
                     string str_char = ((char) int_char).ToString();
 
@@ -326,8 +326,8 @@ namespace BusinessLogic
                     // abort the whole run.
                     try
                     {
-                        dynamic t = JsonConvert.DeserializeObject(str_res);
-                        foreach (dynamic row in t.results)
+                        dynamic dyn_json = JsonConvert.DeserializeObject(str_res);
+                        foreach (dynamic row in dyn_json.results)
                         {
                             Dictionary<string, dynamic> item = new Dictionary<string, dynamic>();
                             string[] strArray = ((string)row.text).Split('>');
@@ -451,8 +451,8 @@ namespace BusinessLogic
                 httpreq_res.Method = "POST";
                 httpreq_res.CookieContainer = ccon_session;
 
-                StreamWriter streamw_login = new StreamWriter(httpreq_res.GetRequestStream());
-                string str_login_req = "__VIEWSTATE=" + WebUtility.UrlEncode(str___VIEWSTATE) +
+                StreamWriter streamw_export = new StreamWriter(httpreq_res.GetRequestStream());
+                string str_export_req = "__VIEWSTATE=" + WebUtility.UrlEncode(str___VIEWSTATE) +
                     "&__VIEWSTATEGENERATOR=" + WebUtility.UrlEncode(str___VIEWSTATEGENERATOR) +
                     "&__EVENTVALIDATION=" + WebUtility.UrlEncode(str___EVENTVALIDATION) +
                     "&btnGo=" + WebUtility.UrlEncode(str_btnGO) +
@@ -460,7 +460,7 @@ namespace BusinessLogic
 
                 try
                 {
-                    streamw_login.Write(str_login_req);
+                    streamw_export.Write(str_export_req);
                 }
                 catch (System.Exception ex)
                 {
@@ -469,7 +469,7 @@ namespace BusinessLogic
                 }
                 finally
                 {
-                    streamw_login.Close();
+                    streamw_export.Close();
                 }
 
                 httpres_res = (HttpWebResponse)httpreq_res.GetResponse();
@@ -621,8 +621,8 @@ namespace BusinessLogic
                 // the timeout is raised to 30 minutes from the default.
                 httpreq_res.Timeout = (int) TimeSpan.FromMinutes(30).TotalMilliseconds;
 
-                StreamWriter streamw_login = new StreamWriter(httpreq_res.GetRequestStream());
-                string str_login_req = "__VIEWSTATE=" + WebUtility.UrlEncode(str___VIEWSTATE) +
+                StreamWriter streamw_export = new StreamWriter(httpreq_res.GetRequestStream());
+                string str_export_req = "__VIEWSTATE=" + WebUtility.UrlEncode(str___VIEWSTATE) +
                     "&__VIEWSTATEGENERATOR=" + WebUtility.UrlEncode(str___VIEWSTATEGENERATOR) +
                     "&__EVENTVALIDATION=" + WebUtility.UrlEncode(str___EVENTVALIDATION) +
                     "&btnGO=" + WebUtility.UrlEncode(str_btnGO) +
@@ -631,7 +631,7 @@ namespace BusinessLogic
 
                 try
                 {
-                    streamw_login.Write(str_login_req);
+                    streamw_export.Write(str_export_req);
                 }
                 catch (System.Exception ex)
                 {
@@ -640,7 +640,7 @@ namespace BusinessLogic
                 }
                 finally
                 {
-                    streamw_login.Close();
+                    streamw_export.Close();
                 }
 
                 httpres_res = (HttpWebResponse)httpreq_res.GetResponse();
@@ -764,8 +764,8 @@ namespace BusinessLogic
                 str_res = streamr.ReadToEnd();
                 streamr.Close();
 
-                dynamic t = JsonConvert.DeserializeObject(str_res);
-                foreach (dynamic row in t.results)
+                dynamic dyn_json = JsonConvert.DeserializeObject(str_res);
+                foreach (dynamic row in dyn_json.results)
                 {
                     Dictionary<string, dynamic> item = new Dictionary<string, dynamic>();
                     item.Add("OGDActivityID", (string)row.id);
@@ -802,26 +802,26 @@ namespace BusinessLogic
                 // Loaded only to get an HtmlDocument. The page is fetched again through the
                 // session below, because a load without the cookie would not return the logged-in
                 // form.
-                HtmlDocument doc_html_login = web_html.Load(str_database_url + "rfid/rfid_importattendancebyactivity.aspx");
+                HtmlDocument doc_html_import = web_html.Load(str_database_url + "rfid/rfid_importattendancebyactivity.aspx");
 
-                HttpWebRequest httpreq_login = (HttpWebRequest)WebRequest.Create(str_database_url + "rfid/rfid_importattendancebyactivity.aspx");
-                httpreq_login.Method = "GET";
-                httpreq_login.CookieContainer = ccon_session;
-                HttpWebResponse httpres_login_res = (HttpWebResponse)httpreq_login.GetResponse();
-                StreamReader streamr = new StreamReader(httpres_login_res.GetResponseStream());
-                string str_login_res = streamr.ReadToEnd();
+                HttpWebRequest httpreq_import = (HttpWebRequest)WebRequest.Create(str_database_url + "rfid/rfid_importattendancebyactivity.aspx");
+                httpreq_import.Method = "GET";
+                httpreq_import.CookieContainer = ccon_session;
+                HttpWebResponse httpres_import_res = (HttpWebResponse)httpreq_import.GetResponse();
+                StreamReader streamr = new StreamReader(httpres_import_res.GetResponseStream());
+                string str_import_res = streamr.ReadToEnd();
                 streamr.Close();
 
-                doc_html_login.LoadHtml(str_login_res);
+                doc_html_import.LoadHtml(str_import_res);
 
-                string str___VIEWSTATE = doc_html_login.DocumentNode.SelectSingleNode("//input[@name='__VIEWSTATE']").GetAttributeValue("value", "");
-                string str___VIEWSTATEGENERATOR = doc_html_login.DocumentNode.SelectSingleNode("//input[@name='__VIEWSTATEGENERATOR']").GetAttributeValue("value", "");
-                string str___EVENTVALIDATION = doc_html_login.DocumentNode.SelectSingleNode("//input[@name='__EVENTVALIDATION']").GetAttributeValue("value", "");
-                string str_btnLogin = doc_html_login.DocumentNode.SelectSingleNode("//input[@name='btnImport']").GetAttributeValue("value", "");
+                string str___VIEWSTATE = doc_html_import.DocumentNode.SelectSingleNode("//input[@name='__VIEWSTATE']").GetAttributeValue("value", "");
+                string str___VIEWSTATEGENERATOR = doc_html_import.DocumentNode.SelectSingleNode("//input[@name='__VIEWSTATEGENERATOR']").GetAttributeValue("value", "");
+                string str___EVENTVALIDATION = doc_html_import.DocumentNode.SelectSingleNode("//input[@name='__EVENTVALIDATION']").GetAttributeValue("value", "");
+                string str_btnImport = doc_html_import.DocumentNode.SelectSingleNode("//input[@name='btnImport']").GetAttributeValue("value", "");
 
                 if (int_area_id == 0)
                 {
-                    string str_html_head = doc_html_login.DocumentNode.SelectSingleNode("//head").InnerHtml;
+                    string str_html_head = doc_html_import.DocumentNode.SelectSingleNode("//head").InnerHtml;
                     str_html_head = str_html_head.Substring(str_html_head.IndexOf("areaid: \"") + 9);
                     str_html_head = str_html_head.Substring(0, str_html_head.IndexOf("\""));
 
@@ -870,16 +870,16 @@ namespace BusinessLogic
                 string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
                 byte[] boundarybytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
 
-                httpreq_login = (HttpWebRequest)WebRequest.Create(str_database_url + "rfid/rfid_importattendancebyactivity.aspx");
-                httpres_login_res = null;
+                httpreq_import = (HttpWebRequest)WebRequest.Create(str_database_url + "rfid/rfid_importattendancebyactivity.aspx");
+                httpres_import_res = null;
                 streamr = null;
-                httpreq_login.UserAgent = "Attendance Capture Software v2.0";
-                httpreq_login.ContentType = "multipart/form-data; boundary=" + boundary;
-                httpreq_login.Method = "POST";
-                httpreq_login.CookieContainer = ccon_session;
-                httpreq_login.KeepAlive = true;
-                httpreq_login.Timeout = (int)TimeSpan.FromMinutes(5).TotalMilliseconds;
-                Stream rs = httpreq_login.GetRequestStream();
+                httpreq_import.UserAgent = "Attendance Capture Software v2.0";
+                httpreq_import.ContentType = "multipart/form-data; boundary=" + boundary;
+                httpreq_import.Method = "POST";
+                httpreq_import.CookieContainer = ccon_session;
+                httpreq_import.KeepAlive = true;
+                httpreq_import.Timeout = (int)TimeSpan.FromMinutes(5).TotalMilliseconds;
+                Stream rs = httpreq_import.GetRequestStream();
 
                 string formitemTemplate = "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}";
                 // The multipart body is built by hand. Each part starts after a CRLF, "--boundary"
@@ -912,7 +912,7 @@ namespace BusinessLogic
                 rs.Write(ActivityIDbytes, 0, ActivityIDbytes.Length);
                 rs.Write(boundarybytes, 0, boundarybytes.Length);
 
-                string btnImport = string.Format(formitemTemplate, "btnImport", str_btnLogin);
+                string btnImport = string.Format(formitemTemplate, "btnImport", str_btnImport);
                 byte[] btnImportbytes = Encoding.UTF8.GetBytes(btnImport);
                 rs.Write(btnImportbytes, 0, btnImportbytes.Length);
                 rs.Write(boundarybytes, 0, boundarybytes.Length);
@@ -932,16 +932,16 @@ namespace BusinessLogic
                 WebResponse wresp = null;
                 try
                 {
-                    wresp = httpreq_login.GetResponse();
+                    wresp = httpreq_import.GetResponse();
                     streamr = new StreamReader(wresp.GetResponseStream());
-                    str_login_res = streamr.ReadToEnd();
+                    str_import_res = streamr.ReadToEnd();
                     streamr.Close();
 
-                    doc_html_login.LoadHtml(str_login_res);
+                    doc_html_import.LoadHtml(str_import_res);
                     // The import result is the contents of the txtHistory textarea on the reply
                     // page. If the page has no such textarea, the call fails with code "0", even
                     // if the server did import the data.
-                    str_result = doc_html_login.DocumentNode.SelectSingleNode("//textarea[@name='txtHistory']").InnerHtml;
+                    str_result = doc_html_import.DocumentNode.SelectSingleNode("//textarea[@name='txtHistory']").InnerHtml;
                 }
                 catch (WebException ex)
                 {
@@ -975,7 +975,7 @@ namespace BusinessLogic
                 }
                 finally
                 {
-                    httpreq_login = null;
+                    httpreq_import = null;
                 }
 
                 return true;

@@ -147,7 +147,7 @@ namespace Mobile
             CookieContainer cookies = new CookieContainer();
             HttpWebRequest request;
             HttpWebResponse result;
-            MemoryStream memstream_xls_ms = new MemoryStream();
+            MemoryStream memstream_zip = new MemoryStream();
 
 
             request = (HttpWebRequest)WebRequest.Create(str_link);
@@ -155,12 +155,11 @@ namespace Mobile
             request.CookieContainer = cookies;
 
             // One GetResponse call; a request cannot be sent twice.
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            result = response;
+            result = (HttpWebResponse)request.GetResponse();
             //Response is a zip, so it needs to be extracted first
             using (var stream = result.GetResponseStream())
             {
-                memstream_xls_ms = new MemoryStream();
+                memstream_zip = new MemoryStream();
 
                 byte[] buffer = new byte[1024];
                 int bytesReceived;
@@ -169,18 +168,18 @@ namespace Mobile
                 {
                     bytesReceived = stream.Read(buffer, 0, buffer.Length);
                     // The loop ends on the zero-byte read, which writes nothing.
-                    memstream_xls_ms.Write(buffer, 0, bytesReceived);
+                    memstream_zip.Write(buffer, 0, bytesReceived);
                 } while (bytesReceived > 0);
 
                 stream.Close();
             }
 
             // Rewinding is needed because ZipArchive reads from the current position.
-            memstream_xls_ms.Seek(0, SeekOrigin.Begin);
+            memstream_zip.Seek(0, SeekOrigin.Begin);
 
-            var archive1 = new ZipArchive(memstream_xls_ms);
+            var zip_archive = new ZipArchive(memstream_zip);
 
-            foreach (ZipArchiveEntry entry in archive1.Entries)
+            foreach (ZipArchiveEntry entry in zip_archive.Entries)
             {
                 // A folder entry has an empty name and no photo.
                 if (entry.Name == "")
@@ -188,17 +187,17 @@ namespace Mobile
                     continue;
                 }
 
-                using (Stream stream1 = entry.Open())
+                using (Stream stream_entry = entry.Open())
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
-                    stream1.CopyTo(memoryStream);
-                    byte[] array1 = memoryStream.ToArray();
+                    stream_entry.CopyTo(memoryStream);
+                    byte[] bytes_photo = memoryStream.ToArray();
 
                     Dictionary<string, object> dic_temp = new Dictionary<string, object>();
                     // Duplicate names are not filtered, so they give repeated MemberIDs.
                     dic_temp.Add("MemberID", Path.GetFileNameWithoutExtension(entry.Name));
                     dic_temp.Add("MinistryCode", str_min_code);
-                    dic_temp.Add("Photo", array1);
+                    dic_temp.Add("Photo", bytes_photo);
 
                     lis_photos.Add(dic_temp);
                 }
