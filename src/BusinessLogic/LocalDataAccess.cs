@@ -91,10 +91,10 @@ namespace BusinessLogic
         bool ExecuteNonQuery( string str_query, Dictionary<string, object> dic_data = null, bool boo_auto_commit = false )
         {
 
-            var q = new List<Dictionary<string, object>>();
-            q.Add( new Dictionary<string, object>() { { "query", str_query }, { "data", dic_data } } );
+            var lis_queries = new List<Dictionary<string, object>>();
+            lis_queries.Add( new Dictionary<string, object>() { { "query", str_query }, { "data", dic_data } } );
 
-            return ExecuteNonQuery( q, boo_auto_commit );
+            return ExecuteNonQuery( lis_queries, boo_auto_commit );
         }
 
         bool ExecuteNonQuery( List<Dictionary<string, object>> lis_queries, bool boo_auto_commit = false )
@@ -630,7 +630,7 @@ namespace BusinessLogic
 
             Dictionary<string, object> dic_command;
 
-            var lis_areas = new List<Dictionary<string, object>>();
+            var lis_activity_types = new List<Dictionary<string, object>>();
 
             try {
 
@@ -644,7 +644,7 @@ namespace BusinessLogic
                     dic_command.Add( "data", new Dictionary<string, object>() { { "MinistryCode", str_ministry_code } } );
                 }
 
-                lis_areas = ExecuteReader( dic_command );
+                lis_activity_types = ExecuteReader( dic_command );
 
             }
             catch ( Exception e )
@@ -652,7 +652,7 @@ namespace BusinessLogic
                 Console.WriteLine( "GetActivityTypes(): " + e.Message );
             }
 
-            return lis_areas;
+            return lis_activity_types;
 
         }
 
@@ -663,14 +663,14 @@ namespace BusinessLogic
         public int GetMembersCount( string str_search = "", string str_ministry_code = "", string str_service_code = "", string str_full_area_name = "" )
         {
 
-            var returningthis = 0;
+            var int_count = 0;
 
             try {
 
                 // In SQLite, || with a NULL operand yields NULL. A member with a NULL FirstName,
                 // NickName or LastName therefore never matches on the name test and must match
                 // through FullName, RFIDNo or MemberID.
-                returningthis = Convert.ToInt32(
+                int_count = Convert.ToInt32(
                     ExecuteScalar(
                         $"SELECT COUNT(*) FROM Member " +
                                     $"LEFT JOIN Area ON (Area.AreaID=Member.AreaID AND Area.MinistryID=Member.MinistryID) " +
@@ -699,7 +699,7 @@ namespace BusinessLogic
                 return 0;
             }
 
-            return returningthis;
+            return int_count;
 
         }
 
@@ -1175,11 +1175,11 @@ namespace BusinessLogic
                     dic_text.Add( "ID", int_activity_id.ToString() );
                 }
 
-                foreach ( KeyValuePair<string, object> dic_data in dic_activity_data )
+                foreach ( KeyValuePair<string, object> dat_data in dic_activity_data )
                 {
                     // All values are bound as parameters, so keys must be real Activity column
                     // names. A key named ID collides with the one added above and throws.
-                    dic_text.Add( dic_data.Key, dic_data.Value );
+                    dic_text.Add( dat_data.Key, dat_data.Value );
                 }
 
                 var lis_data = new List<Dictionary<string, object>>();
@@ -1399,10 +1399,10 @@ namespace BusinessLogic
 
             try {
 
-                int int_registrant_count = Convert.ToInt32( ExecuteScalar( $"SELECT COUNT(*) FROM ActivityAttendance WHERE ActivityID={int_activity_id} AND (MemberID=@PAR_MemberID OR RFIDNo=@PAR_MemberID)", new Dictionary<string, object>() { { "MemberID", str_member_id } } ) );
+                int int_attendance_count = Convert.ToInt32( ExecuteScalar( $"SELECT COUNT(*) FROM ActivityAttendance WHERE ActivityID={int_activity_id} AND (MemberID=@PAR_MemberID OR RFIDNo=@PAR_MemberID)", new Dictionary<string, object>() { { "MemberID", str_member_id } } ) );
 
 
-                if ( int_registrant_count == 0 ) {
+                if ( int_attendance_count == 0 ) {
                     return false;
                 }
                 else {

@@ -65,7 +65,7 @@ namespace Mobile
             List<Dictionary<string, Object>> lis_dics = ldacc_database.GetAreas();
             foreach (var item in lis_dics)
             {
-                if (Convert.ToInt32(item["ID"].ToString()) == Convert.ToInt32(int_areaID))
+                if (Convert.ToInt32(item["ID"].ToString()) == int_areaID)
                 {
                     str_area_name = item["Name"].ToString();
                     break;
@@ -93,7 +93,7 @@ namespace Mobile
             List<Dictionary<string, Object>> lis_dics = ldacc_database.GetAreas();
             foreach (var item in lis_dics)
             {
-                if (Convert.ToInt32(item["ID"].ToString()) == Convert.ToInt32(int_areaID))
+                if (Convert.ToInt32(item["ID"].ToString()) == int_areaID)
                 {
                     str_area_full_name = item["FullName"].ToString();
                     break;
