@@ -261,9 +261,7 @@ namespace Mobile.Droid
         private void LoadArea(string str_ministry_id = "")
         {
             LDBAccess.ldacc_database.OpenConnection();
-            List<Dictionary<string, object>> lis_info = new List<Dictionary<string, object>>();
-
-            lis_info = LDBAccess.ldacc_database.GetAreas(this.str_ministry);
+            List<Dictionary<string, object>> lis_info = LDBAccess.ldacc_database.GetAreas(this.str_ministry);
 
             LDBAccess.ldacc_database.CloseConnection();
 

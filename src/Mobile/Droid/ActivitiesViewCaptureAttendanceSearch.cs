@@ -154,7 +154,7 @@ namespace Mobile.Droid
                 int_result_page += 1;
 
                 await Task.Delay(500);
-                NextPageMemberList(etex_search_members.Text.ToString(), 25);
+                NextPageMemberList(etex_search_members.Text, 25);
                 boo_page_inprogress = false;
             }
         }
@@ -216,16 +216,16 @@ namespace Mobile.Droid
 					LDBAccess.ldacc_database.OpenConnection();
                     // The lookup is by member id, limited to 25 rows and starting at offset 0;
                     // every returned row overwrites the panel, so the last one wins.
-                    List<Dictionary<string, object>> res = LDBAccess.ldacc_database.GetMembers(lis_source[e.Position].Member_Id, "", "", "", 25, 0);
-					foreach (Dictionary<string, object> row in res)
+                    List<Dictionary<string, object>> lis_members = LDBAccess.ldacc_database.GetMembers(lis_source[e.Position].Member_Id, "", "", "", 25, 0);
+					foreach (Dictionary<string, object> row in lis_members)
 					{
 						int_id = Convert.ToInt32(row["ID"].ToString());
 						LDBAccess.ldacc_photos.OpenConnection();
-						byte[] by = LDBAccess.ldacc_photos.GetPhoto(lis_source[e.Position].Member_Id);
+						byte[] blob_photo = LDBAccess.ldacc_photos.GetPhoto(lis_source[e.Position].Member_Id);
 						// A missing or undecodable photo falls back to the generic person icon.
 						try
 						{
-							ivie_id.SetImageBitmap(BitmapFactory.DecodeByteArray(by, 0, by.Length));
+							ivie_id.SetImageBitmap(BitmapFactory.DecodeByteArray(blob_photo, 0, blob_photo.Length));
 						}
 						catch (Exception)
 						{

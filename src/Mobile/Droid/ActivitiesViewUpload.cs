@@ -186,7 +186,6 @@ namespace Mobile.Droid
 			new Thread(new ThreadStart(delegate
 			{
                 LDBAccess.ldacc_database.OpenConnection();
-                lis_filtered_attendance = new List<Dictionary<string, object>>();
                 lis_filtered_attendance = LDBAccess.ldacc_database.GetAttendance(GlobalVariables.int_activity_id, "", false);
 				RunOnUiThread(() =>
 					{

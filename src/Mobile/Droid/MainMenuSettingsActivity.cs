@@ -22,7 +22,7 @@ namespace Mobile.Droid
     [Activity(Label = "MainMenuSettingsActivity", Theme = "@style/IndigoMaterial.NoActionBar", ScreenOrientation = ScreenOrientation.Portrait)]
     public class MainMenuSettingsActivity : AppCompatActivity
     {
-        private Android.Support.V7.Widget.Toolbar too_activities_add;
+        private Android.Support.V7.Widget.Toolbar too_main_menu_settings;
         private SwitchCompat swi_vibrate;
         private SwitchCompat swi_sound;
         private SwitchCompat swi_upload_unknownid;
@@ -38,10 +38,10 @@ namespace Mobile.Droid
         {
             base.OnCreate(savedInstanceState);
             SetContentView(Resource.Layout.activity_main_menu_settings);
-            too_activities_add = (Android.Support.V7.Widget.Toolbar)FindViewById(Resource.Id.too_main_menu_settings);
-            too_activities_add.Title = "Settings";
-            SetSupportActionBar(too_activities_add);
-            too_activities_add.SetTitleTextColor(Color.White);
+            too_main_menu_settings = (Android.Support.V7.Widget.Toolbar)FindViewById(Resource.Id.too_main_menu_settings);
+            too_main_menu_settings.Title = "Settings";
+            SetSupportActionBar(too_main_menu_settings);
+            too_main_menu_settings.SetTitleTextColor(Color.White);
             this.SupportActionBar.SetDisplayHomeAsUpEnabled(true);
             this.SupportActionBar.SetDisplayHomeAsUpEnabled(true);
             swi_vibrate = FindViewById<SwitchCompat>(Resource.Id.swi_vibrate);
