@@ -657,6 +657,41 @@ namespace BusinessLogic
         }
 
         /// <summary>
+        /// The FROM and WHERE part shared by GetMembersCount and GetMembers, whose values come from
+        /// MembersFilterData. In SQLite, || with a NULL operand yields NULL. A member with a NULL
+        /// FirstName, NickName or LastName therefore never matches on the name test and must match
+        /// through FullName, RFIDNo or MemberID.
+        /// </summary>
+        string MembersFilterQuery( string str_ministry_code, string str_service_code, string str_full_area_name )
+        {
+
+            return $"FROM Member " +
+                                    $"LEFT JOIN Area ON (Area.AreaID=Member.AreaID AND Area.MinistryID=Member.MinistryID) " +
+                                    $"LEFT JOIN Ministry ON Ministry.ID=Member.MinistryID " +
+                        $"WHERE ((FirstName || ' ' || NickName || ' ' || LastName) LIKE '%' || @PAR_Search || '%' " +
+                                $"OR FullName LIKE '%' || @PAR_Search || '%' " +
+                                $"OR RFIDNo=@PAR_Search " +
+                                $"OR MemberID=@PAR_Search ) " + 
+                                    ( string.IsNullOrEmpty( str_ministry_code )?"":$"AND Code=@PAR_MinistryCode " ) +
+                                    ( string.IsNullOrEmpty( str_service_code )?"":$"AND ServiceCode=@PAR_ServiceCode " ) +
+                                    ( string.IsNullOrEmpty( str_full_area_name )?"":$"AND FullName LIKE '%' || @PAR_FullAreaName || '%'" ) +
+                        $"";
+
+        }
+
+        Dictionary<string, object> MembersFilterData( string str_search, string str_ministry_code, string str_service_code, string str_full_area_name )
+        {
+
+            return new Dictionary<string, object>() {
+                            { "Search", str_search.ToUpper().Replace( ' ','%' ) },
+                            { "MinistryCode", str_ministry_code },
+                            { "ServiceCode", str_service_code },
+                            { "FullAreaName", str_full_area_name }
+                        };
+
+        }
+
+        /// <summary>
         /// Empty filters are left out of the WHERE clause. The search term is always applied: an
         /// empty term becomes '%%' and matches every non-null name.
         /// </summary>
@@ -667,28 +702,10 @@ namespace BusinessLogic
 
             try {
 
-                // In SQLite, || with a NULL operand yields NULL. A member with a NULL FirstName,
-                // NickName or LastName therefore never matches on the name test and must match
-                // through FullName, RFIDNo or MemberID.
                 int_count = Convert.ToInt32(
                     ExecuteScalar(
-                        $"SELECT COUNT(*) FROM Member " +
-                                    $"LEFT JOIN Area ON (Area.AreaID=Member.AreaID AND Area.MinistryID=Member.MinistryID) " +
-                                    $"LEFT JOIN Ministry ON Ministry.ID=Member.MinistryID " +
-                        $"WHERE ((FirstName || ' ' || NickName || ' ' || LastName) LIKE '%' || @PAR_Search || '%' " +
-                                $"OR FullName LIKE '%' || @PAR_Search || '%' " +
-                                $"OR RFIDNo=@PAR_Search " +
-                                $"OR MemberID=@PAR_Search ) " + 
-                                    ( string.IsNullOrEmpty( str_ministry_code )?"":$"AND Code=@PAR_MinistryCode " ) +
-                                    ( string.IsNullOrEmpty( str_service_code )?"":$"AND ServiceCode=@PAR_ServiceCode " ) +
-                                    ( string.IsNullOrEmpty( str_full_area_name )?"":$"AND FullName LIKE '%' || @PAR_FullAreaName || '%'" ) +
-                        $"",
-                        new Dictionary<string, object>() {
-                            { "Search", str_search.ToUpper().Replace( ' ','%' ) },
-                            { "MinistryCode", str_ministry_code },
-                            { "ServiceCode", str_service_code },
-                            { "FullAreaName", str_full_area_name }
-                        }
+                        $"SELECT COUNT(*) " + MembersFilterQuery( str_ministry_code, str_service_code, str_full_area_name ),
+                        MembersFilterData( str_search, str_ministry_code, str_service_code, str_full_area_name )
                     )
                 );
 
@@ -714,27 +731,16 @@ namespace BusinessLogic
 
             try {
 
+                var dic_data = MembersFilterData( str_search, str_ministry_code, str_service_code, str_full_area_name );
+                dic_data.Add( "Limit", int_limit );
+                dic_data.Add( "Offset", int_page * int_limit );
+
                 var dic_command = new Dictionary<string, object>();
-                dic_command.Add( "query", $"SELECT Member.ID ID, LastName, FirstName, MiddleName, MemberID, RFIDNo, Birthday, Wedding, ServiceCode, Area.Name AreaName FROM Member " +
-                                    $"LEFT JOIN Area ON (Area.AreaID=Member.AreaID AND Area.MinistryID=Member.MinistryID) " +
-                                    $"LEFT JOIN Ministry ON Ministry.ID=Member.MinistryID " +
-                        $"WHERE ((FirstName || ' ' || NickName || ' ' || LastName) LIKE '%' || @PAR_Search || '%' " +
-                                $"OR FullName LIKE '%' || @PAR_Search || '%' " +
-                                $"OR RFIDNo=@PAR_Search " +
-                                $"OR MemberID=@PAR_Search ) " +
-                                    ( string.IsNullOrEmpty( str_ministry_code )?"":$"AND Code=@PAR_MinistryCode " ) +
-                                    ( string.IsNullOrEmpty( str_service_code )?"":$"AND ServiceCode=@PAR_ServiceCode " ) +
-                                    ( string.IsNullOrEmpty( str_full_area_name )?"":$"AND FullName LIKE '%' || @PAR_FullAreaName || '%' " ) +
-                        $"ORDER BY LastName, FirstName, MemberID LIMIT @PAR_Limit OFFSET @PAR_Offset"
+                dic_command.Add( "query", $"SELECT Member.ID ID, LastName, FirstName, MiddleName, MemberID, RFIDNo, Birthday, Wedding, ServiceCode, Area.Name AreaName " +
+                        MembersFilterQuery( str_ministry_code, str_service_code, str_full_area_name ) +
+                        $" ORDER BY LastName, FirstName, MemberID LIMIT @PAR_Limit OFFSET @PAR_Offset"
                 );
-                dic_command.Add( "data", new Dictionary<string, object>() {
-                    { "Search", str_search.ToUpper().Replace( ' ','%' ) },
-                    { "MinistryCode", str_ministry_code },
-                    { "ServiceCode", str_service_code },
-                    { "FullAreaName", str_full_area_name },
-                    { "Limit", int_limit },
-                    { "Offset", int_page * int_limit }
-                } );
+                dic_command.Add( "data", dic_data );
 
                 lis_members = ExecuteReader( dic_command );
 
