@@ -187,17 +187,7 @@ namespace Mobile.Droid
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);
-
-            // A cancelled result with no data intent causes a null access; the empty catch hides
-            // it, and no message is shown.
-            if (resultCode == Result.Canceled)
-            {
-                try
-                {
-                    GlobalFunctions.MessageBox("Error", data.GetStringExtra("message"), this);
-                }
-                catch { }
-            }
+            GlobalFunctions.MessageBoxOnCanceled(resultCode, data, this);
         }
     }
 }

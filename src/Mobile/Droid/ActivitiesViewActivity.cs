@@ -124,11 +124,7 @@ namespace Mobile.Droid
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);
-
-            if (resultCode == Result.Canceled && data != null)
-            {
-                GlobalFunctions.MessageBox("Error", data.GetStringExtra("message"), this);
-            }
+            GlobalFunctions.MessageBoxOnCanceled(resultCode, data, this);
         }
         #endregion
     }

@@ -103,12 +103,7 @@ namespace Mobile.Droid
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);
-
-            // Only a failed version check sends a message back.
-            if (resultCode == Result.Canceled && data != null)
-            {
-                GlobalFunctions.MessageBox("Error", data.GetStringExtra("message"), this);
-            }
+            GlobalFunctions.MessageBoxOnCanceled(resultCode, data, this);
         }
         #endregion
     }

@@ -1,3 +1,4 @@
+using Android.App;
 using Android.Content;
 
 namespace Mobile.Droid.Classes
@@ -18,6 +19,18 @@ namespace Mobile.Droid.Classes
             adb_box.SetMessage(str_message);
             adb_box.SetPositiveButton("OK", (object e, DialogClickEventArgs s) => { });
             adb_box.Show();
+        }
+
+        /// <summary>
+        /// Shows the message that the login screen returns when it was cancelled, e.g. by a failed
+        /// version check. A cancelled result with no data intent shows nothing.
+        /// </summary>
+        public static void MessageBoxOnCanceled(Result resultCode, Intent data, Context context)
+        {
+            if (resultCode == Result.Canceled && data != null)
+            {
+                MessageBox("Error", data.GetStringExtra("message"), context);
+            }
         }
         #endregion
     }
